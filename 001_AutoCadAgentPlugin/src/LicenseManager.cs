@@ -15,6 +15,11 @@ namespace AutoCadAgentPlugin
 @"<RSAKeyValue><Modulus>uGnLmDh/aEOej+uQ2iOVVd6hif/KTlTLsvjVPlyQTtaFEsQCucUssOlLHE35cSvlen49yi9RJp6tD63Z4ZneybJMZ+xfM4pp2nQGWba1cz2jCiDQd9mKjtVGjQ8Jvv+7emXR/suzdHC9DooglnC7/sA8ZIFqlLljVsoLolFAzUcGD/zZL5bqxePlW4DTUb6CWrC0slFVwFuWm7LmN674JtqQxW8JqsZ9XJywOlLrxjEqQTSZC82rJNHBt2T9Ts1rl5B9Ma/Vfc7QyvJDji1xEEvYsXihm5N5s+JRkLW2e/sQRqknxiXXUNfbLKAIONx94aaY8L/E2VZdV8AGIXyCeQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
         /// <summary>
+        /// The same public key, for the install integrity check's manifest signature.
+        /// </summary>
+        internal static string SigningPublicKeyXml => PublicKeyXml;
+
+        /// <summary>
         /// The folder under the roaming application data directory is created once when the class
         /// is first used.
         /// </summary>
