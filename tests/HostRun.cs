@@ -5,6 +5,12 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute { }
+}
+
 namespace AutoCadAgent.Tests
 {
     /// <summary>Runs the stand-in host in this process with a script, as acad.exe does, and returns what it printed.</summary>
@@ -12,6 +18,9 @@ namespace AutoCadAgent.Tests
     {
         /// <summary>A settings folder of the run's own, so that no test reads or writes the user's.</summary>
         public static readonly string ConfigHome = Path.Combine(Path.GetTempPath(), "acad-tests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Init() => Directory.CreateDirectory(ConfigHome);
 
         static HostRun()
         {
