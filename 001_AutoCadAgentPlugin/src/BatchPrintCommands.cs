@@ -13,7 +13,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using AutoCadAgentPlugin.Services;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
