@@ -42,9 +42,9 @@ namespace AutoCadAgentPlugin
         /// <summary>
         /// Loads the stored cache and delegates to the overload below.
         /// </summary>
-        public static int RestoreMissingCustomSheetsFromActiveDocument(bool syncPlotters)
+        public static int RestoreMissingCustomSheetsFromActiveDocument(bool echoResult)
         {
-            return RestoreMissingCustomSheetsFromActiveDocument(CustomSheetSizeStore.LoadCache(), syncPlotters);
+            return RestoreMissingCustomSheetsFromActiveDocument(CustomSheetSizeStore.LoadCache(), echoResult);
         }
 
         /// <summary>

@@ -320,7 +320,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public sealed partial class Transaction : RXObject
+    public partial class Transaction : RXObject
     {
         internal readonly TransactionManager Manager;
         internal string Snapshot;
@@ -336,17 +336,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override void Dispose() { if (!IsDisposed) { if (!Committed) Abort(); base.Dispose(); } }
     }
 
-    public sealed partial class OpenCloseTransaction : RXObject
+    /// <summary>A transaction like the others (in this stand-in objects are not opened and closed one by one).</summary>
+    public sealed partial class OpenCloseTransaction : Transaction
     {
-        readonly Transaction _tr;
-        internal OpenCloseTransaction(TransactionManager m) { _tr = m.StartTransaction(); }
-        public DBObject GetObject(ObjectId id, OpenMode mode) => _tr.GetObject(id, mode);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => _tr.GetObject(id, mode, openErased);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer) => _tr.GetObject(id, mode, openErased, forceOpenOnLockedLayer);
-        public void AddNewlyCreatedDBObject(DBObject obj, bool add) => _tr.AddNewlyCreatedDBObject(obj, add);
-        public void Commit() => _tr.Commit();
-        public void Abort() => _tr.Abort();
-        public override void Dispose() { _tr.Dispose(); base.Dispose(); }
+        internal OpenCloseTransaction(TransactionManager m) : base(m) { }
     }
 
     /// <summary>
@@ -361,7 +354,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int NumberOfActiveTransactions => _stack.Count;
         public Transaction TopTransaction => _stack.Count == 0 ? null : _stack[_stack.Count - 1];
         public Transaction StartTransaction() { var t = new Transaction(this); _stack.Add(t); return t; }
-        public OpenCloseTransaction StartOpenCloseTransaction() => new OpenCloseTransaction(this);
+        public OpenCloseTransaction StartOpenCloseTransaction() { var t = new OpenCloseTransaction(this); _stack.Add(t); return t; }
         public void QueueForGraphicsFlush() { }
         public void FlushGraphics() { }
         public void EnableGraphicsFlush(bool enable) { }
