@@ -148,22 +148,30 @@ namespace AutoCadAgentPlugin
                 if (cfg == null) cfg = CreateDefaultConfig();
 
                 // Null tables from the file become empty ones; both are then copied into
-                // OrdinalIgnoreCase dictionaries so lookups ignore case whatever deserialization
-                // produced.
+                // OrdinalIgnoreCase dictionaries with normalized keys, so lookups ignore case and
+                // fraction form whatever the file holds.
                 if (cfg.浙江图幅 == null)
                     cfg.浙江图幅 = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 if (cfg.自定义图幅 == null)
                     cfg.自定义图幅 = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
                 // 统一做大小写无关处理
-                cfg.浙江图幅 = new Dictionary<string, string>(cfg.浙江图幅, StringComparer.OrdinalIgnoreCase);
-                cfg.自定义图幅 = new Dictionary<string, string>(cfg.自定义图幅, StringComparer.OrdinalIgnoreCase);
+                cfg.浙江图幅 = NormalizeKeys(cfg.浙江图幅);
+                cfg.自定义图幅 = NormalizeKeys(cfg.自定义图幅);
                 return cfg;
             }
             catch
             {
                 return CreateDefaultConfig();
             }
+        }
+
+        private static Dictionary<string, string> NormalizeKeys(Dictionary<string, string> map)
+        {
+            var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var kv in map)
+                result[NormalizeSheetName(kv.Key)] = kv.Value;
+            return result;
         }
 
         /// <summary>

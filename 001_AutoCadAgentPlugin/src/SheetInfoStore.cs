@@ -45,21 +45,21 @@ namespace AutoCadAgentPlugin
                             .Replace("7/8", "0.875");
         }
 
-        public static double GetScaleFromBlockName(string blockName)
+        public static double GetScaleFromBlockName(string blockName, double fallback = 100.0)
         {
             var parts = blockName.Split('-');
             if (parts.Length >= 4)
             {
                 // An underscore stands for the decimal point, so a fourth part of 2_5 parses as
                 // 2.5. The invariant culture is tried before the current one, and an unparseable
-                // value or a name with fewer than four parts gives 100.
+                // value or a name with fewer than four parts gives the fallback, 100 by default.
                 string scaleStr = parts[3].Replace('_', '.');
                 if (double.TryParse(scaleStr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double scale))
                     return scale;
                 if (double.TryParse(scaleStr, out scale))
                     return scale;
             }
-            return 100.0;
+            return fallback;
         }
 
         public static double GetScaleFromFrameBlock(Autodesk.AutoCAD.DatabaseServices.BlockTableRecord frameBtr, Autodesk.AutoCAD.DatabaseServices.Transaction tr)
@@ -67,7 +67,7 @@ namespace AutoCadAgentPlugin
             if (frameBtr == null) return 100.0;
 
             // 首选从图框块名解析比例，例如 A-图框-A1-250
-            double nameScale = GetScaleFromBlockName(frameBtr.Name);
+            double nameScale = GetScaleFromBlockName(frameBtr.Name, 0.0);
             if (nameScale > 1e-9)
                 return nameScale;
 
