@@ -15,6 +15,8 @@ namespace AutoCadAgent.Tests
             var output = HostRun.Run($"NETLOAD {HostRun.PluginDll}\nNETLOAD {HostRun.PluginDll}\n");
 
             Assert.Contains("[AI批量打印] 插件已加载", output);
+            // No manifest beside the plug-in: loading says so and goes on.
+            Assert.Contains("[Auto批量打印] 完整性校验失败: 缺少完整性清单文件", output);
             Assert.Contains("已移除旧版「Auto批量打印」", output);
             var bar = AcadApplication.Instance.MenuBar;
             var menu = Assert.Single(Enumerable.Range(0, bar.Count).Select(i => bar.Item(i)), m => m.Name == "Auto批量打印");
