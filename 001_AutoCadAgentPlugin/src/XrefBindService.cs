@@ -1,6 +1,6 @@
 /*
- * Defines the kinds of problem an external-reference bind can report, and a record that holds one
- * problem's kind, name, path and message. The record formats itself as a single readable line for
+ * Defines a record that holds one external-reference bind problem's kind (XrefBindIssueKind, in
+ * XrefBinder.cs), name, path and message. The record formats itself as a single readable line for
  * summaries.
  */
 using System.IO;
@@ -15,13 +15,6 @@ using Autodesk.AutoCAD.EditorInput;
 
 namespace AutoCadAgentPlugin
 {
-    public enum XrefBindIssueKind
-    {
-        MissingPath,
-        Unresolved,
-        BindFailed
-    }
-
     public sealed class XrefBindIssue
     {
         public XrefBindIssueKind Kind { get; set; }
