@@ -55,9 +55,9 @@ namespace PmpTool
                 throw new Exception("Invalid PMP file format: marker not found");
             }
 
-            // Payload begins after the marker and eight bytes, as CompressToPmp writes them; a
-            // marker at 40 gives a start of 40 + 11 + 8 = 59.
-            int compressedStart = markerPos + marker.Length + 8;
+            // Payload begins after the marker and a 12-byte block, as CompressToPmp writes them; a
+            // marker at 40 gives a start of 40 + 11 + 12 = 63.
+            int compressedStart = markerPos + marker.Length + 12;
             int trailingSize = 4;
             // The final four bytes are excluded; a file too short for this makes the length
             // negative and the array allocation throws.
@@ -96,8 +96,9 @@ namespace PmpTool
                     byte[] headerBytes = Encoding.ASCII.GetBytes(header);
                     fs.Write(headerBytes, 0, headerBytes.Length);
 
-                    byte[] padding = new byte[8];
+                    byte[] padding = new byte[12];
                     fs.Write(padding, 0, padding.Length);
+                    fs.Write(new byte[] { 0x78, 0xDA }, 0, 2);
 
                     fs.Write(compressed, 0, compressed.Length);
 
