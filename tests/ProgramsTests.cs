@@ -1,21 +1,20 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using Xunit;
 
+namespace AutoCadAgent.Tests;
+
 // The plug-in's console programs, run with mono as a user runs them.
-public class ProgramsTests : IDisposable
+public class ProgramsTests
 {
-    readonly string tmp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+    readonly string tmp = HostRun.TempDir();
 
-    public void Dispose() => Directory.Delete(tmp, true);
-
-    // tests/bin/<config>/net48 -> <root>/001_AutoCadAgentPlugin/src/<project>/bin/<config>/net48/<project>.exe
+    // Built beside the tests, in the same configuration: <project>/bin/<config>/net48/<project>.exe
     static string Exe(string project)
     {
-        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\'));
-        return Path.Combine(dir.Parent.Parent.Parent.Parent.FullName, "001_AutoCadAgentPlugin", "src", project, "bin", dir.Parent.Name, "net48", project + ".exe");
+        var config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/', '\\')));
+        return Path.Combine(HostRun.RepoRoot, "001_AutoCadAgentPlugin", "src", project, "bin", config, "net48", project + ".exe");
     }
 
     static string Run(string project, string args, string registry = null)
@@ -69,7 +68,7 @@ public class ProgramsTests : IDisposable
         Assert.Equal("meta_data{\n}\n", File.ReadAllText(Path.Combine(tmp, "b.txt")));
 
         var text = "meta_data{\n user_defined_paper=\"A3\"\n}\n";
-        Assembly.Load("AutoCadAgentPlugin").GetType("AutoCadAgentPlugin.CadPiaFile", true).GetMethod("WriteText").Invoke(null, new object[] { pmp, text });
+        typeof(AutoCadAgentPlugin.LicenseManager).Assembly.GetType("AutoCadAgentPlugin.CadPiaFile", true).GetMethod("WriteText").Invoke(null, new object[] { pmp, text });
         Assert.StartsWith("Decompressed", Run("PmpTool", $"\"{pmp}\" \"{txt}\" decompress"));
         Assert.Equal(text, File.ReadAllText(txt));
     }
