@@ -14,6 +14,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using Exception = System.Exception;
 
 namespace AutoCadAgentPlugin
 {

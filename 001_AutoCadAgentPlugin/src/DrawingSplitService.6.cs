@@ -490,6 +490,20 @@ namespace AutoCadAgentPlugin
         }
 
         /// <summary>
+        /// Confirms the host's modal font prompts on its own for as long as it lives: it runs an
+        /// AutoCadCommandLineFontResponder and stops it on Dispose.
+        /// </summary>
+        private sealed class AutoCadModalAutoConfirmScope : IDisposable
+        {
+            private readonly AutoCadCommandLineFontResponder _responder = new AutoCadCommandLineFontResponder();
+
+            public void Dispose()
+            {
+                _responder.Dispose();
+            }
+        }
+
+        /// <summary>
         /// Watches the command line on a background thread and, only while batch mode is active,
         /// answers font and shape-file prompts by typing a configured font file name.
         /// </summary>

@@ -673,4 +673,15 @@ namespace AutoCadAgentPlugin
             catch { }
         }
     }
+
+    /// <summary>
+    /// What one document's split came to: frames written, frames failed, and one message per
+    /// failed frame.
+    /// </summary>
+    public sealed class MultiFileSplitResult
+    {
+        public int SuccessCount { get; set; }
+        public int FailedCount { get; set; }
+        public System.Collections.Generic.List<string> Messages { get; } = new System.Collections.Generic.List<string>();
+    }
 }

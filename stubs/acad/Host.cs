@@ -104,14 +104,14 @@ namespace Autodesk.AutoCAD
             for (int i = words.Count - 1; i >= 0; i--) Pending.AddFirst(words[i]);
         }
 
-        /// <summary>Splits queued text as the command line does: a space or line end is Enter; a Lisp form stays whole.</summary>
+        /// <summary>Splits queued text as the command line does: a space or line end is Enter; a Lisp form or a quoted name stays whole.</summary>
         internal static IEnumerable<string> SplitCommandText(string text)
         {
             var word = new System.Text.StringBuilder();
             int depth = 0; bool quoted = false;
             foreach (var c in text)
             {
-                if (c == '"' && depth > 0) quoted = !quoted;
+                if (c == '"') quoted = !quoted;
                 if (!quoted && c == '(') depth++;
                 if (!quoted && c == ')') depth--;
                 if (depth == 0 && !quoted && (c == ' ' || c == '\n' || c == '\r')) { yield return word.ToString(); word.Clear(); continue; }
