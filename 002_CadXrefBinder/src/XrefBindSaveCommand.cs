@@ -2143,6 +2143,40 @@ namespace CadXrefBinder
         }
 
         /// <summary>
+        /// Renames each record of one table that isReserved does not match to prefix plus its
+        /// name; while that name is taken, _1, _2 and so on are appended. A record that cannot be
+        /// renamed is reported and keeps its name.
+        /// </summary>
+        private static void PrefixSymbolTable(Transaction transaction, ObjectId tableId, string prefix, Func<string, bool> isReserved, Editor editor)
+        {
+            SymbolTable table = (SymbolTable)transaction.GetObject(tableId, OpenMode.ForRead);
+            foreach (ObjectId recordId in table)
+            {
+                SymbolTableRecord record = (SymbolTableRecord)transaction.GetObject(recordId, OpenMode.ForRead);
+                if (isReserved(record.Name))
+                {
+                    continue;
+                }
+
+                string newName = prefix + record.Name;
+                for (int suffix = 1; table.Has(newName); suffix++)
+                {
+                    newName = prefix + record.Name + "_" + suffix.ToString();
+                }
+
+                try
+                {
+                    record.UpgradeOpen();
+                    record.Name = newName;
+                }
+                catch (Exception ex)
+                {
+                    editor.WriteMessage("\nCould not rename symbol " + record.Name + " to " + newName + ": " + ex.Message);
+                }
+            }
+        }
+
+        /// <summary>
         /// Matches layer 0 and Defpoints, ignoring case.
         /// </summary>
         private static bool IsReservedLayerName(string name)
