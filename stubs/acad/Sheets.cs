@@ -1,7 +1,7 @@
 // Stand-in for the CAD host's parts that the sheet frame and region services call, written from
 // those callers; not the maker's code: the RECTANG command (two corners, a closed polyline in the
-// current space), the xref flags of a block definition, polyline vertex widths, and a session that
-// takes prompt answers from a reader for services called in-process.
+// current space), polyline vertex widths, and a session that takes prompt answers from a reader for
+// services called in-process. (The xref flags of a block definition are in Xref.cs.)
 using System.IO;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -52,12 +52,6 @@ namespace Autodesk.AutoCAD
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public partial class BlockTableRecord
-    {
-        public bool IsFromExternalReference { get; set; }
-        public bool IsFromOverlayReference { get; set; }
-    }
-
     public partial class Polyline
     {
         public double GetStartWidthAt(int index) => ConstantWidth;
