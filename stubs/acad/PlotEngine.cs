@@ -1,0 +1,251 @@
+// Stand-in for the CAD host's plot engine (Autodesk.AutoCAD.PlottingServices: PlotFactory,
+// PlotEngine, PlotInfo, PlotInfoValidator, PlotProgressDialog), written from what the project's
+// files call; not the maker's code. A plot to file writes a real file: for a PDF device a PDF with
+// one page of the media's size per page plotted (turned by the plot rotation), holding what the
+// window shows; for a .png/.jpg device a blank image of that size.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using CoreApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace Autodesk.AutoCAD.PlottingServices
+{
+    public enum MatchingPolicy { MatchDisabled = 1, MatchEnabled = 2, MatchEnabledCustom = 3, MatchEnabledTmpCustom = 4 }
+    public enum PreviewEngineFlags { Plot = 1, PreviousSheet = 2, NextSheet = 4 }
+
+    public static partial class PlotFactory
+    {
+        public static PlotEngine CreatePublishEngine() => new PlotEngine(false);
+        public static PlotEngine CreatePreviewEngine(int flags) => new PlotEngine(true);
+    }
+
+    public partial class PlotInfo
+    {
+        public ObjectId Layout { get; set; }
+        public PlotSettings OverrideSettings { get; set; }
+        public PlotSettings ValidatedSettings { get; internal set; }
+        public bool IsValidated => ValidatedSettings != null;
+    }
+
+    public partial class PlotInfoValidator
+    {
+        public MatchingPolicy MediaMatchingPolicy { get; set; } = MatchingPolicy.MatchDisabled;
+
+        /// <summary>Settles the settings a plot uses (the override, else the layout's own) and checks device and media.</summary>
+        public void Validate(PlotInfo info)
+        {
+            var src = info.OverrideSettings ?? info.Layout.Target as Layout ?? throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "eInvalidPlotInfo: no layout");
+            var device = PlotConfig.Find(src.PlotConfigurationName) ?? throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "eInvalidPlotInfo: no plot device " + src.PlotConfigurationName);
+            device.GetMediaBounds(src.CanonicalMediaName);
+            var settings = new PlotSettings(src.ModelType);
+            settings.CopyFrom(src);
+            info.ValidatedSettings = settings;
+        }
+    }
+
+    public partial class PlotPageInfo { }
+
+    public partial class PlotProgressDialog : IDisposable
+    {
+        public PlotProgressDialog(bool isPreview, int numberOfSheets, bool showCancelSheetButton) { }
+        public int PlotProgressPos { get; set; }
+        public int LowerPlotProgressRange { get; set; }
+        public int UpperPlotProgressRange { get; set; }
+        public int SheetProgressPos { get; set; }
+        public int LowerSheetProgressRange { get; set; }
+        public int UpperSheetProgressRange { get; set; }
+        public bool IsVisible { get; set; }
+        public bool IsPlotCancelled => false;
+        public void OnBeginPlot() { }
+        public void OnBeginSheet() { }
+        public void OnEndSheet() { }
+        public void OnEndPlot() { }
+        public void Dispose() { }
+    }
+
+    /// <summary>
+    /// Steps must come in order: BeginPlot, BeginDocument, (BeginPage, BeginGenerateGraphics,
+    /// EndGenerateGraphics, EndPage)*, EndDocument, EndPlot; a step out of order throws.
+    /// </summary>
+    public partial class PlotEngine : IDisposable
+    {
+        enum Step { Idle, Plot, Document, Page, Graphics, Drawn }
+        readonly bool _preview;
+        Step _step;
+        string _file, _device;
+        PlotInfo _pageInfo;
+        readonly List<(double w, double h, string content)> _pages = new List<(double, double, string)>();
+
+        internal PlotEngine(bool preview) { _preview = preview; }
+        public bool IsBackgroundPackaging => false;
+
+        void Move(Step from, Step to, string name)
+        {
+            if (_step != from) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "eInvalidPlotState: " + name + " while " + _step);
+            _step = to;
+        }
+
+        public void BeginPlot(PlotProgressDialog dialog, object parameters)
+        {
+            Move(Step.Idle, Step.Plot, "BeginPlot");
+            PlotFactory.ProcessPlotState = ProcessPlotState.ForegroundPlotting;
+        }
+
+        public void BeginDocument(PlotInfo info, string documentName, object parameters, int copies, bool plotToFile, string fileName)
+        {
+            if (!info.IsValidated) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "eInvalidPlotInfo: not validated");
+            Move(Step.Plot, Step.Document, "BeginDocument");
+            _file = plotToFile && !_preview ? fileName : null;
+            _device = info.ValidatedSettings.PlotConfigurationName;
+            _pages.Clear();
+        }
+
+        public void BeginPage(PlotPageInfo page, PlotInfo info, bool lastPage, object parameters)
+        {
+            if (!info.IsValidated) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "eInvalidPlotInfo: not validated");
+            Move(Step.Document, Step.Page, "BeginPage");
+            _pageInfo = info;
+        }
+
+        public void BeginGenerateGraphics(object parameters) => Move(Step.Page, Step.Graphics, "BeginGenerateGraphics");
+
+        public void EndGenerateGraphics(object parameters)
+        {
+            Move(Step.Graphics, Step.Drawn, "EndGenerateGraphics");
+            _pages.Add(PageOf(_pageInfo));
+        }
+
+        public void EndPage(object parameters) => Move(Step.Drawn, Step.Document, "EndPage");
+
+        public void EndDocument(object parameters)
+        {
+            Move(Step.Document, Step.Plot, "EndDocument");
+            if (_file == null || _pages.Count == 0) return;
+            var name = _device.ToLowerInvariant();
+            if (name.Contains("png") || name.Contains("jpg") || name.Contains("jpeg")) WriteImage(_file, _pages[0].w, _pages[0].h, name.Contains("png"));
+            else File.WriteAllBytes(_file, Pdf(_pages, Path.GetFileNameWithoutExtension(_file)));
+        }
+
+        public void EndPlot(object parameters)
+        {
+            Move(Step.Plot, Step.Idle, "EndPlot");
+            PlotFactory.ProcessPlotState = ProcessPlotState.NotPlotting;
+        }
+
+        public void Dispose() { _step = Step.Idle; PlotFactory.ProcessPlotState = ProcessPlotState.NotPlotting; }
+
+        const double PointsPerMm = 72 / 25.4;
+        static string N(double d) => d.ToString("0.##", CultureInfo.InvariantCulture);
+
+        /// <summary>
+        /// One page: the media (in points), turned a quarter for 90/270 degrees so the drawing reads
+        /// upright, and the content stream of what lies in the window. The window is in the current
+        /// view's display coordinates; with scale to fit it fills the page, centred if asked.
+        /// </summary>
+        static (double w, double h, string content) PageOf(PlotInfo info)
+        {
+            var s = info.ValidatedSettings;
+            var size = PlotConfig.Find(s.PlotConfigurationName).GetMediaBounds(s.CanonicalMediaName).PageSize;
+            bool quarter = s.PlotRotation == PlotRotation.Degrees090 || s.PlotRotation == PlotRotation.Degrees270;
+            double pw = (quarter ? size.Y : size.X) * PointsPerMm, ph = (quarter ? size.X : size.Y) * PointsPerMm;
+
+            var layout = (Layout)info.Layout.Target;
+            var db = layout.Database;
+            var view = CoreApp.DocumentManager.GetDocument(db)?.Editor.GetCurrentView() ?? new ViewTableRecord();
+            var toDcs = (Matrix3d.Rotation(-view.ViewTwist, view.ViewDirection, view.Target) * Matrix3d.Displacement(view.Target.GetAsVector())).Inverse();
+            var space = (BlockTableRecord)db.Lookup(layout.BlockH);
+            var strokes = space.Entities().SelectMany(e => Strokes(e, toDcs)).ToList();
+
+            Point2d lo, hi;
+            if (s.PlotType == PlotType.Window) { lo = s.PlotWindowMin; hi = s.PlotWindowMax; }
+            else
+            {
+                var all = strokes.SelectMany(k => k.pts).DefaultIfEmpty(Point3d.Origin).ToList();
+                lo = new Point2d(all.Min(p => p.X), all.Min(p => p.Y)); hi = new Point2d(all.Max(p => p.X), all.Max(p => p.Y));
+            }
+            double ww = Math.Max(hi.X - lo.X, 1e-9), wh = Math.Max(hi.Y - lo.Y, 1e-9);
+            double k = s.UseStandardScale && s.StdScaleType == StdScaleType.ScaleToFit ? Math.Min(pw / ww, ph / wh) : PointsPerMm;
+            double ox = s.PlotCentered ? (pw - ww * k) / 2 : 0, oy = s.PlotCentered ? (ph - wh * k) / 2 : 0;
+            string P(Point3d p) => N(ox + (p.X - lo.X) * k) + " " + N(oy + (p.Y - lo.Y) * k);
+
+            var c = new StringBuilder();
+            c.Append($"q {N(ox)} {N(oy)} {N(ww * k)} {N(wh * k)} re W n 0.5 w\n");
+            foreach (var (pts, closed, text, height, angle) in strokes)
+            {
+                if (pts.All(p => p.X < lo.X) || pts.All(p => p.X > hi.X) || pts.All(p => p.Y < lo.Y) || pts.All(p => p.Y > hi.Y)) continue;
+                if (text == null)
+                    c.Append(P(pts[0]) + " m " + string.Join(" ", pts.Skip(1).Select(p => P(p) + " l")) + (closed ? " h" : "") + " S\n");
+                else
+                {
+                    var ascii = new string(text.Select(ch => ch < 32 || ch > 126 ? '?' : ch).ToArray()).Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
+                    double cs = Math.Cos(angle), sn = Math.Sin(angle);
+                    c.Append($"BT /F1 {N(height * k)} Tf {N(cs)} {N(sn)} {N(-sn)} {N(cs)} {P(pts[0])} Tm ({ascii}) Tj ET\n");
+                }
+            }
+            c.Append("Q\n");
+            return (pw, ph, c.ToString());
+        }
+
+        /// <summary>What an entity draws, in display coordinates: polylines, or a text at a point with its height and angle.</summary>
+        static IEnumerable<(Point3d[] pts, bool closed, string text, double height, double angle)> Strokes(Entity e, Matrix3d m)
+        {
+            if (!e.Visible) yield break;
+            var x = m.Apply(Vector3d.XAxis);
+            switch (e)
+            {
+                case Line l: yield return (new[] { l.Start.TransformBy(m), l.End.TransformBy(m) }, false, null, 0, 0); break;
+                case Polyline pl when pl.Vertices.Count > 1: yield return (pl.Vertices.Select((v, i) => pl.GetPoint3dAt(i).TransformBy(m)).ToArray(), pl.IsClosed, null, 0, 0); break;
+                case Circle ci: yield return (Enumerable.Range(0, 36).Select(i => (ci.Center + new Vector3d(Math.Cos(i * Math.PI / 18), Math.Sin(i * Math.PI / 18), 0) * ci.Radius).TransformBy(m)).ToArray(), true, null, 0, 0); break;
+                case AttributeReference ar when ar.Invisible: break;
+                case DBText t: yield return (new[] { (t.HorizontalMode == TextHorizontalMode.TextLeft ? t.Position : t.AlignmentPoint).TransformBy(m) }, false, t.TextString, t.Height * x.Length, t.Rotation + Math.Atan2(x.Y, x.X)); break;
+                case MText mt: yield return (new[] { (mt.Location - new Vector3d(0, mt.TextHeight, 0)).TransformBy(m) }, false, mt.Text.Replace("\n", " "), mt.TextHeight * x.Length, mt.Rotation + Math.Atan2(x.Y, x.X)); break;
+                case Viewport vp:
+                    var b = vp.BoundPoints().ToArray();
+                    yield return (new[] { b[0], new Point3d(b[1].X, b[0].Y, 0), b[1], new Point3d(b[0].X, b[1].Y, 0) }.Select(p => p.TransformBy(m)).ToArray(), true, null, 0, 0);
+                    break;
+                case BlockReference br:
+                    foreach (var sub in br.BlockEntities().Where(b => !(b is AttributeDefinition)))
+                        foreach (var s in Strokes(sub, m * br.BlockTransform)) yield return s;
+                    foreach (var a in br.AttributeHandles.Select(h => br.Database.Lookup(h)).OfType<AttributeReference>())
+                        foreach (var s in Strokes(a, m)) yield return s;
+                    break;
+            }
+        }
+
+        /// <summary>A PDF 1.4 file: catalog, page tree, one page and content stream per page, Helvetica, an info dictionary.</summary>
+        static byte[] Pdf(List<(double w, double h, string content)> pages, string title)
+        {
+            var objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", null, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
+                "<< /Title <FEFF" + string.Concat(Encoding.BigEndianUnicode.GetBytes(title).Select(b => b.ToString("X2"))) + "> /Creator (acad stand-in plot engine) /Producer (acad stand-in) /CreationDate (D:"
+                + DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + ") >>" };
+            var kids = new List<string>();
+            foreach (var (w, h, content) in pages)
+            {
+                kids.Add($"{objs.Count + 1} 0 R");
+                objs.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {N(w)} {N(h)}] /Resources << /Font << /F1 3 0 R >> >> /Contents {objs.Count + 2} 0 R >>");
+                objs.Add($"<< /Length {content.Length} >>\nstream\n{content}endstream");
+            }
+            objs[1] = $"<< /Type /Pages /Kids [{string.Join(" ", kids)}] /Count {pages.Count} >>";
+            var sb = new StringBuilder("%PDF-1.4\n");
+            var offsets = new List<int>();
+            for (int i = 0; i < objs.Count; i++) { offsets.Add(sb.Length); sb.Append($"{i + 1} 0 obj\n{objs[i]}\nendobj\n"); }
+            int xref = sb.Length;
+            sb.Append($"xref\n0 {objs.Count + 1}\n0000000000 65535 f \n");
+            foreach (var o in offsets) sb.Append(o.ToString("D10") + " 00000 n \n");
+            sb.Append($"trailer\n<< /Size {objs.Count + 1} /Root 1 0 R /Info 4 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+            return Encoding.ASCII.GetBytes(sb.ToString());
+        }
+
+        static void WriteImage(string path, double w, double h, bool png)
+        {
+            using var bmp = new System.Drawing.Bitmap(Math.Max(1, (int)Math.Round(w)), Math.Max(1, (int)Math.Round(h)));
+            using (var g = System.Drawing.Graphics.FromImage(bmp)) g.Clear(System.Drawing.Color.White);
+            bmp.Save(path, png ? System.Drawing.Imaging.ImageFormat.Png : System.Drawing.Imaging.ImageFormat.Jpeg);
+        }
+    }
+}
