@@ -2,7 +2,7 @@
  * Prints each selected frame of the active drawing to its own output file, running one publish
  * engine per sheet, and counts successes and failures. BatchPlotLegacy waits for any running plot,
  * turns off background plotting, records the current layout and view, and switches to model space
- * when any item needs it. For each item it picks a device media through FindMatchingMedia and
+ * when any item needs it. Each item is plotted from its own space. For each item it picks a device media through FindMatchingMedia and
  * TryParseMediaSize, turns the frame's four corners into a display-coordinate window fitted to
  * that paper's aspect ratio, and plots it. Afterwards it puts back the view, then the layout, then
  * BACKGROUNDPLOT, and each item's PrintStatus holds its result.
@@ -178,6 +178,10 @@ namespace AutoCadAgentPlugin
                         pe = PlotFactory.CreatePublishEngine();
                         pe.BeginPlot(plotDialog, null);
 
+                        // Each item plots from its own space: Model, or the layout it lies on.
+                        string itemSpace = PlotViewNormalizer.IsModelItem(item) ? "Model" : item.SpaceName;
+                        if (!string.IsNullOrWhiteSpace(itemSpace) && !string.Equals(LayoutManager.Current.CurrentLayout, itemSpace, StringComparison.OrdinalIgnoreCase))
+                            LayoutManager.Current.CurrentLayout = itemSpace;
                         var layout = GetCurrentLayout(db);
                         // A fresh PlotSettings is filled from the layout and later passed as an
                         // override, so the changes below apply to this plot only and are not

@@ -37,6 +37,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Objects keep only their settable data members; everything computed is left out.</summary>
         sealed class Resolver : DefaultContractResolver
         {
+            // Tables, blocks and dictionaries are enumerable, yet they are saved as objects, not as lists of ids.
+            protected override JsonContract CreateContract(Type type)
+                => typeof(DBObject).IsAssignableFrom(type) ? CreateObjectContract(type) : base.CreateContract(type);
+
             protected override IList<JsonProperty> CreateProperties(Type type, MemberSerialization ms)
             {
                 var props = base.CreateProperties(type, ms);

@@ -97,9 +97,12 @@ namespace Autodesk.AutoCAD.PlottingServices
             for (int i = marker + 11; i + 1 < bytes.Length; i++)
             {
                 if (bytes[i] != 0x78 || ((bytes[i] << 8) + bytes[i + 1]) % 31 != 0) continue;
-                using var deflate = new DeflateStream(new MemoryStream(bytes, i + 2, bytes.Length - i - 2), CompressionMode.Decompress);
-                using var text = new StreamReader(deflate, Encoding.GetEncoding(936));
-                return text.ReadToEnd();
+                try
+                {
+                    using var text = new StreamReader(new DeflateStream(new MemoryStream(bytes, i + 2, bytes.Length - i - 2), CompressionMode.Decompress), Encoding.GetEncoding(936));
+                    return text.ReadToEnd();
+                }
+                catch (InvalidDataException) { }
             }
             return null;
         }
