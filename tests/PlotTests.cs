@@ -165,7 +165,8 @@ namespace AutoCadAgent.Tests
             var args = new object[] { null };
 
             // The check's method also opens a WPF message box, which cannot load here, so the call fails at the check.
-            Assert.ThrowsAny<Exception>(() => PlotRunner.BatchPlot(items, "批量打印PDF.pc3", "", outDir, 0, 0, 0, 0, true, "", true, null));
+            var ex = Assert.Throws<FileNotFoundException>(() => PlotRunner.BatchPlot(items, "批量打印PDF.pc3", "", outDir, 0, 0, 0, 0, true, "", true, null));
+            Assert.Contains("PresentationFramework", ex.Message);
 
             Assert.False((bool)integrity.GetMethod("VerifyCurrentInstall").Invoke(null, args));
             Assert.Contains("integrity.manifest.json", (string)args[0]);
