@@ -696,9 +696,8 @@ public static class XrefBindService
     }
 
     /// <summary>
-    /// A reference is bindable when it has an id, is not unloaded, is not nested and its status
-    /// mentions neither Unresolved nor FileNotFound. Entries whose status is still Unknown pass,
-    /// leaving the final decision to ValidateBeforeBind and BindXrefs.
+    /// A reference is bindable when it has an id, is not unloaded and is not nested. An unresolved
+    /// or missing one stays in, so that ValidateBeforeBind reports it and stops the run.
     /// </summary>
     private static bool IsBindableXref(XrefInfo xref)
     {
@@ -716,17 +715,6 @@ public static class XrefBindService
         {
             // Nested references are carried by their host xref.
             // Binding the host with AutoCAD's insert/bind flow brings nested dependencies along.
-            return false;
-        }
-
-        string status = xref.StatusText ?? "";
-        if (status.IndexOf("Unresolved", StringComparison.OrdinalIgnoreCase) >= 0)
-        {
-            return false;
-        }
-
-        if (status.IndexOf("FileNotFound", StringComparison.OrdinalIgnoreCase) >= 0)
-        {
             return false;
         }
 
