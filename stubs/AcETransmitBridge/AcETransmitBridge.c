@@ -202,6 +202,7 @@ static char *join(const char *dir, const char *name)
     Str s = {0};
     adds(&s, dir);
     if (s.n && s.p[s.n - 1] != '/') adds(&s, "/");
+    while (*name == '/') name++;
     adds(&s, name);
     return s.p;
 }

@@ -52,12 +52,6 @@ namespace Autodesk.AutoCAD
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public partial class BlockTableRecord
-    {
-        public bool IsFromExternalReference { get; set; }
-        public bool IsFromOverlayReference { get; set; }
-    }
-
     public partial class Polyline
     {
         public double GetStartWidthAt(int index) => ConstantWidth;
