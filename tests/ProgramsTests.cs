@@ -44,7 +44,7 @@ public class ProgramsTests
     [Fact]
     public void InstallerListsRegisteredInstallation()
     {
-        var install = Directory.CreateDirectory(Path.Combine(tmp, "AutoCAD 2022")).FullName;
+        var install = Directory.CreateDirectory(Path.Combine(tmp, "CAD 2022")).FullName;
         var output = Run("Installer", "", Register("R24.1", install));
         Assert.Contains($"R24 (2022) {install}", output);
         Assert.Contains("AutoCadAgentPlugin.24x64.dll compatible: False", output);
@@ -55,7 +55,7 @@ public class ProgramsTests
     {
         Register("R26.0", tmp);
         var output = Run("Installer", "", Register("R24.1", Path.Combine(tmp, "gone")));
-        Assert.Contains("No AutoCAD installation found.", output);
+        Assert.Contains("No CAD installation found.", output);
     }
 
     [Fact]

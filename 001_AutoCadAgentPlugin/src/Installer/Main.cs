@@ -14,7 +14,7 @@ namespace AutoCadAgentPlugin.Installer
             var installations = CadDetector.DetectAllInstallations();
             if (installations.Count == 0)
             {
-                Console.WriteLine("No AutoCAD installation found.");
+                Console.WriteLine("No CAD installation found.");
                 return;
             }
 
