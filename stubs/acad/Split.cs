@@ -1,8 +1,9 @@
 // Stand-in for the CAD host's parts that the drawing split calls, written from those callers; not
 // the maker's code: the -WBLOCK command (the selected objects to a new drawing file, erased from
-// this one), UNDO Mark/Back (the drawing as it was at the mark), objects by handle, the UCS kept
-// with a viewport record, a viewport's clip boundary, the system variables the split saves and
-// restores, and the wrapper type the split compares documents and records as.
+// this one), UNDO Mark/Back (the drawing as it was at the mark), TILEMODE typed as a command,
+// objects by handle, the UCS kept with a viewport record, a viewport's clip boundary, the system
+// variables the split saves and restores, and the wrapper type the split compares documents and
+// records as.
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -54,6 +55,14 @@ namespace Autodesk.AutoCAD
             db.TransactionManager.NoteWrite();
             foreach (var e in entities.Where(e => !e.IsOnLockedLayer())) e.Erase();
             Write($"\n已写出 {entities.Count} 个对象。");
+        }
+
+        /// <summary>TILEMODE typed as a command: its new value, Enter keeping it.</summary>
+        [HostCommand("TILEMODE")]
+        static void TileMode(Document doc)
+        {
+            var r = doc.Editor.GetInteger(new PromptIntegerOptions($"\n输入 TILEMODE 的新值 <{(doc.Database.TileMode ? 1 : 0)}>:") { AllowNone = true });
+            if (r.Status == EditorInput.PromptStatus.OK) Core.Application.SetSystemVariable("TILEMODE", r.Value);
         }
 
         /// <summary>UNDO: M (Mark) keeps the drawing as it is now; B (Back) puts it back as at the last mark and drops that mark.</summary>
