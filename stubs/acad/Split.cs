@@ -62,7 +62,7 @@ namespace Autodesk.AutoCAD
         static void TileMode(Document doc)
         {
             var r = doc.Editor.GetInteger(new PromptIntegerOptions($"\n输入 TILEMODE 的新值 <{(doc.Database.TileMode ? 1 : 0)}>:") { AllowNone = true });
-            if (r.Status == EditorInput.PromptStatus.OK) Core.Application.SetSystemVariable("TILEMODE", r.Value);
+            if (r.Status == EditorInput.PromptStatus.OK) ApplicationServices.Core.Application.SetSystemVariable("TILEMODE", r.Value);
         }
 
         /// <summary>UNDO: M (Mark) keeps the drawing as it is now; B (Back) puts it back as at the last mark and drops that mark.</summary>
