@@ -1,7 +1,7 @@
 // Stand-in for the CAD host's parts that the sheet frame and region services call, written from
 // those callers; not the maker's code: the RECTANG command (two corners, a closed polyline in the
-// current space), polyline vertex widths, and a session that takes prompt answers from a reader for
-// services called in-process. (The xref flags of a block definition are in Xref.cs.)
+// current space), polyline vertex widths, and a session that takes prompt answers from a reader
+// for services called in-process. (A block definition's xref flags are in Xref.cs.)
 using System.IO;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
