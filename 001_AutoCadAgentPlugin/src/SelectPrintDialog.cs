@@ -23,6 +23,9 @@ namespace AutoCadAgentPlugin
     public partial class SelectPrintDialog : SystemWindow
     {
         private static readonly string _cacheFile = Path.Combine(GetPluginConfigDirectory(), "print_settings.json");
+        // 按文档缓存合并 PDF 文件名；仅本次 CAD 会话写入的条目有效
+        private static readonly string _mergePdfCacheFile = Path.Combine(GetPluginConfigDirectory(), "merge_pdf_documents.json");
+        private static readonly string _sessionId = Guid.NewGuid().ToString("N");
         
         private static string _lastPrinter = "";
         private static string _lastStyle = "";
@@ -32,6 +35,8 @@ namespace AutoCadAgentPlugin
         private static double _lastMarginTop = 2.0;
         private static double _lastMarginBottom = 2.0;
         private static string _lastFileNamePattern = "{图号}_{图名}_{图幅}";
+        private static bool _lastMergePdf = false;
+        private static bool _lastPrintObjectLineweights = true;
         
         // 缓存的图幅范围口径模式
         private static string _lastFrameOptionMode = "默认图幅";
@@ -93,6 +98,8 @@ namespace AutoCadAgentPlugin
                         // default, so a partly written cache still gives usable values.
                         _lastFileNamePattern = string.IsNullOrEmpty(cache.LastFileNamePattern) ? "{图号}_{图名}_{图幅}" : cache.LastFileNamePattern;
                         _lastFrameOptionMode = string.IsNullOrWhiteSpace(cache.LastFrameOptionMode) ? "默认图幅" : cache.LastFrameOptionMode;
+                        _lastMergePdf = cache.LastMergePdf;
+                        _lastPrintObjectLineweights = cache.LastPrintObjectLineweights;
                         
                         // 调试：输出缓存加载结果
                         try
@@ -145,7 +152,9 @@ namespace AutoCadAgentPlugin
                     LastMarginTop = _lastMarginTop,
                     LastMarginBottom = _lastMarginBottom,
                     LastFileNamePattern = _lastFileNamePattern,
-                    LastFrameOptionMode = _lastFrameOptionMode
+                    LastFrameOptionMode = _lastFrameOptionMode,
+                    LastMergePdf = _lastMergePdf,
+                    LastPrintObjectLineweights = _lastPrintObjectLineweights
                 };
                 var json = Newtonsoft.Json.JsonConvert.SerializeObject(cache, Newtonsoft.Json.Formatting.Indented);
                 File.WriteAllText(_cacheFile, json);
@@ -168,6 +177,63 @@ namespace AutoCadAgentPlugin
             }
         }
         
+        /// <summary>
+        /// Reads the per-document cache; entries written by another session are dropped, and any
+        /// read error gives an empty cache.
+        /// </summary>
+        private static MergePdfDocumentCacheFile LoadMergePdfCache()
+        {
+            var cache = new MergePdfDocumentCacheFile { CurrentSessionId = _sessionId, Documents = new Dictionary<string, MergePdfDocumentCacheEntry>(StringComparer.OrdinalIgnoreCase) };
+            try
+            {
+                if (!File.Exists(_mergePdfCacheFile)) return cache;
+                var file = Newtonsoft.Json.JsonConvert.DeserializeObject<MergePdfDocumentCacheFile>(File.ReadAllText(_mergePdfCacheFile));
+                foreach (var kv in file?.Documents ?? new Dictionary<string, MergePdfDocumentCacheEntry>())
+                {
+                    if (kv.Value != null && kv.Value.SessionId == _sessionId) cache.Documents[kv.Key] = kv.Value;
+                }
+            }
+            catch { }
+            return cache;
+        }
+
+        private static void SaveMergePdfCache(MergePdfDocumentCacheFile cache)
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(_mergePdfCacheFile));
+                File.WriteAllText(_mergePdfCacheFile, Newtonsoft.Json.JsonConvert.SerializeObject(cache, Newtonsoft.Json.Formatting.Indented));
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// The merged PDF name kept for the document in this session, else the drawing's own name.
+        /// </summary>
+        private static string GetDocumentMergePdfFileName(string documentName)
+        {
+            if (LoadMergePdfCache().Documents.TryGetValue(documentName ?? "", out var entry) && !string.IsNullOrWhiteSpace(entry.MergePdfFileName))
+                return entry.MergePdfFileName;
+            return Path.GetFileNameWithoutExtension(documentName ?? "");
+        }
+
+        private static void SetDocumentMergePdfFileName(string documentName, string mergePdfFileName)
+        {
+            if (string.IsNullOrWhiteSpace(documentName)) return;
+            var cache = LoadMergePdfCache();
+            cache.Documents[documentName] = new MergePdfDocumentCacheEntry { MergePdfFileName = mergePdfFileName, SessionId = _sessionId, UpdatedAtUtc = DateTime.UtcNow };
+            SaveMergePdfCache(cache);
+        }
+
+        /// <summary>
+        /// Drops a closed document's entry from the merge PDF cache.
+        /// </summary>
+        public static void RemoveDocumentMergePdfCache(string documentName)
+        {
+            var cache = LoadMergePdfCache();
+            if (cache.Documents.Remove(documentName ?? "")) SaveMergePdfCache(cache);
+        }
+
         public PrintParameters PrintParameters { get; private set; }
         public bool PreviewCompleted { get; private set; }
 
@@ -546,7 +612,6 @@ namespace AutoCadAgentPlugin
                     }
                 }
 
-                UpdateResolvedSheetSizes();
                 UpdateOutputFileNames();
             }
             finally
@@ -623,7 +688,6 @@ namespace AutoCadAgentPlugin
                     : _lastFrameOptionMode;
 
                 // 5.1) 强制刷新实际图幅和输出文件名
-                UpdateResolvedSheetSizes();
                 UpdateOutputFileNames();
             }
             finally
@@ -649,22 +713,24 @@ namespace AutoCadAgentPlugin
             UpdateStatus();
         }
 
-        private void UpdateResolvedSheetSizes()
+        private void UpdateOutputFileNames()
         {
-            foreach (var item in Items)
+            ApplyOutputFileNamePattern(Items.ToList(), _lastFileNamePattern, _currentFrameOptionMode);
+        }
+
+        /// <summary>
+        /// Resolves each item's sheet size for the frame mode, then names its output file by the
+        /// pattern; the multi-file print and split windows call this for their own item lists.
+        /// </summary>
+        public static void ApplyOutputFileNamePattern(List<PrintItem> items, string pattern, string frameOptionMode)
+        {
+            foreach (var item in items)
             {
-                FrameOptionConfigManager.ResolveResult result = FrameOptionConfigManager.Resolve(item.SheetSize, _currentFrameOptionMode);
+                FrameOptionConfigManager.ResolveResult result = FrameOptionConfigManager.Resolve(item.SheetSize, frameOptionMode);
                 item.ResolvedSheetSizeDisplay = result.DisplayValue;
                 item.ResolvedSheetSizeForFileName = result.FileNameValue;
                 item.IsResolvedSheetSizeMissing = result.IsMissing;
-            }
-        }
-
-        private void UpdateOutputFileNames()
-        {
-            foreach (var item in Items)
-            {
-                string fileName = BuildOutputFileName(item, _lastFileNamePattern);
+                string fileName = BuildOutputFileName(item, pattern);
                 item.OutputFileName = fileName;
             }
         }
@@ -712,7 +778,6 @@ namespace AutoCadAgentPlugin
 
             _lastFrameOptionMode = _currentFrameOptionMode;
 
-            UpdateResolvedSheetSizes();
             UpdateOutputFileNames();
 
             SaveCache(
@@ -1857,7 +1922,6 @@ namespace AutoCadAgentPlugin
                 _lastMarginBottom = dialog.MarginBottom;
                 _lastFileNamePattern = string.IsNullOrWhiteSpace(dialog.FileNamePattern) ? "{图号}_{图名}_{图幅}" : dialog.FileNamePattern.Trim();
 
-                UpdateResolvedSheetSizes();
                 UpdateOutputFileNames();
 
                 SaveCache(
@@ -1909,6 +1973,8 @@ namespace AutoCadAgentPlugin
 
             string printerName = _printerPaths.TryGetValue(printFormat, out string printerPath) ? printerPath : printFormat;
             string styleSheet = _stylePaths.TryGetValue(printStyle, out string stylePath) ? stylePath : printStyle;
+            string documentName = AcadApp.DocumentManager.MdiActiveDocument?.Name;
+            string mergePdfFileName = GetDocumentMergePdfFileName(documentName);
 
             PrintParameters = new PrintParameters
             {
@@ -1920,8 +1986,12 @@ namespace AutoCadAgentPlugin
                 MarginRight = _lastMarginRight,
                 MarginTop = _lastMarginTop,
                 MarginBottom = _lastMarginBottom,
-                FileNamePattern = _lastFileNamePattern
+                FileNamePattern = _lastFileNamePattern,
+                MergePdf = _lastMergePdf,
+                MergePdfFileName = mergePdfFileName,
+                PrintObjectLineweights = _lastPrintObjectLineweights
             };
+            SetDocumentMergePdfFileName(documentName, mergePdfFileName);
             // The cache is saved before the dialog closes. The caller receives PrintParameters
             // only when DialogResult is true.
             SaveCache(printFormat, printStyle, outputPath);

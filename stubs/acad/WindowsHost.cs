@@ -1,0 +1,48 @@
+// Stand-in for the CAD host's window calls (Application.ShowModalWindow, ShowModelessWindow,
+// MainWindow) and the file paths of its late-bound preferences, written from what the project's
+// files call; not the maker's code. WPF windows are shown by WPF itself; the stand-in host has no
+// main window of its own, so its handle is zero.
+using System;
+
+namespace Autodesk.AutoCAD.Windows
+{
+    /// <summary>A host window, known by its native handle.</summary>
+    public partial class Window
+    {
+        internal Window(IntPtr handle) { Handle = handle; }
+        public IntPtr Handle { get; }
+    }
+}
+
+namespace Autodesk.AutoCAD.ApplicationServices.Core
+{
+    public static partial class Application
+    {
+        public static Windows.Window MainWindow { get; } = new Windows.Window(IntPtr.Zero);
+        public static bool? ShowModalWindow(System.Windows.Window formToShow) => formToShow.ShowDialog();
+        public static void ShowModelessWindow(System.Windows.Window formToShow) => formToShow.Show();
+    }
+}
+
+namespace Autodesk.AutoCAD.ApplicationServices
+{
+    public static partial class Application
+    {
+        public static Windows.Window MainWindow => Core.Application.MainWindow;
+        public static bool? ShowModalWindow(System.Windows.Window formToShow) => Core.Application.ShowModalWindow(formToShow);
+        public static void ShowModelessWindow(System.Windows.Window formToShow) => Core.Application.ShowModelessWindow(formToShow);
+    }
+
+    public partial class AcadApplication
+    {
+        /// <summary>The folder the host program runs from.</summary>
+        public string Path => AppDomain.CurrentDomain.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar);
+    }
+
+    /// <summary>Plotter configurations and plot style tables are looked for in these folders (';'-separated).</summary>
+    public partial class AcadPreferencesFiles
+    {
+        public string PrinterConfigPath { get; set; } = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Plotters");
+        public string PrinterStyleSheetPath { get; set; } = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Plotters", "Plot Styles");
+    }
+}
