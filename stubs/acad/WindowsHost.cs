@@ -39,10 +39,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public string Path => AppDomain.CurrentDomain.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar);
     }
 
-    /// <summary>Plotter configurations and plot style tables are looked for in these folders (';'-separated).</summary>
+    /// <summary>Plot style tables are looked for in these folders (';'-separated); the plotter configuration folder is in PlotterFolders.cs.</summary>
     public partial class AcadPreferencesFiles
     {
-        public string PrinterConfigPath { get; set; } = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Plotters");
         public string PrinterStyleSheetPath { get; set; } = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Plotters", "Plot Styles");
     }
 }
