@@ -21,7 +21,7 @@ namespace Autodesk.AutoCAD.PlottingServices
     public static partial class PlotFactory
     {
         public static PlotEngine CreatePublishEngine() => new PlotEngine(false);
-        public static PlotEngine CreatePreviewEngine(int flags) => new PlotEngine(true);
+        public static PlotEngine CreatePreviewEngine(int flags) => new PlotEngine(true) { PreviewFlags = (PreviewEngineFlags)flags };
     }
 
     public partial class PlotInfo

@@ -1,5 +1,5 @@
 // Stand-in for the CAD host's window calls (Application.ShowModalWindow, ShowModelessWindow,
-// MainWindow) and the file paths of its late-bound preferences, written from what the project's
+// MainWindow) and the plot style folder of its late-bound preferences, written from what the project's
 // files call; not the maker's code. WPF windows are shown by WPF itself; the stand-in host has no
 // main window of its own, so its handle is zero.
 using System;
@@ -39,10 +39,25 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public string Path => AppDomain.CurrentDomain.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar);
     }
 
-    /// <summary>Plotter configurations and plot style tables are looked for in these folders (';'-separated).</summary>
+    /// <summary>
+    /// Plot style tables are looked for in the STYLESDIR folders (';'-separated), a session
+    /// variable that starts from the environment variable of that name, else "Plot Styles" in the
+    /// printer configuration folder.
+    /// </summary>
     public partial class AcadPreferencesFiles
     {
-        public string PrinterConfigPath { get; set; } = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Plotters");
-        public string PrinterStyleSheetPath { get; set; } = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Plotters", "Plot Styles");
+        public string PrinterStyleSheetPath
+        {
+            get
+            {
+                if (!Core.Application.SessionVariables.ContainsKey("STYLESDIR"))
+                {
+                    var dir = Environment.GetEnvironmentVariable("STYLESDIR");
+                    Core.Application.SessionVariables["STYLESDIR"] = string.IsNullOrEmpty(dir) ? System.IO.Path.Combine(PrinterConfigPath, "Plot Styles") : dir;
+                }
+                return (string)Core.Application.GetSystemVariable("STYLESDIR");
+            }
+            set => Core.Application.SetSystemVariable("STYLESDIR", value);
+        }
     }
 }
