@@ -40,8 +40,15 @@ namespace Autodesk.AutoCAD
         static readonly Dictionary<Type, object> CommandObjects = new Dictionary<Type, object>();
         static readonly Dictionary<string, MethodInfo> HostCommands = typeof(Host).Assembly.GetTypes()
             .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-            .Where(m => m.GetCustomAttribute<HostCommandAttribute>() != null)
-            .ToDictionary(m => m.GetCustomAttribute<HostCommandAttribute>().Name, StringComparer.OrdinalIgnoreCase);
+            .Where(m => HostCommandOf(m) != null)
+            .ToDictionary(m => HostCommandOf(m).Name, StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>A method's host command mark; a method whose signature names types that don't load here (WPF windows) has none.</summary>
+        static HostCommandAttribute HostCommandOf(MethodInfo m)
+        {
+            try { return m.GetCustomAttribute<HostCommandAttribute>(); }
+            catch (System.Exception) { return null; }
+        }
 
         /// <summary>Text queued so far and not yet run (for a look from outside).</summary>
         public static IReadOnlyList<string> QueuedText => Queued.ToList();
