@@ -89,7 +89,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 if (_active == value) return;
                 _active = value;
                 HostApplicationServices.WorkingDatabase = value?.Database;
-                if (value != null) DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(value));
+                if (value != null) Raise(DocumentActivated, value);
             }
         }
         public Document CurrentDocument => _active;
@@ -103,7 +103,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             var doc = new Document(db, name);
             _docs.Add(doc);
-            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(doc));
+            Raise(DocumentCreated, doc);
             MdiActiveDocument = doc;
             return doc;
         }
@@ -132,9 +132,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
         internal void Close(Document doc)
         {
             if (!_docs.Contains(doc)) return;
-            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(doc));
+            Raise(DocumentToBeDestroyed, doc);
             _docs.Remove(doc);
-            DocumentDestroyed?.Invoke(this, new DocumentCollectionEventArgs(doc));
+            Raise(DocumentDestroyed, doc);
             if (_active == doc) MdiActiveDocument = _docs.LastOrDefault();
         }
 

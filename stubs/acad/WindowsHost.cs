@@ -1,7 +1,8 @@
 // Stand-in for the CAD host's window calls (Application.ShowModalWindow, ShowModelessWindow,
 // MainWindow) and the plot style folder of its late-bound preferences, written from what the project's
 // files call; not the maker's code. WPF windows are shown by WPF itself; the stand-in host has no
-// main window of its own, so its handle is zero.
+// main window of its own, so its handle is zero. A document event handler that throws is reported and
+// the rest still run.
 using System;
 
 namespace Autodesk.AutoCAD.Windows
@@ -31,6 +32,24 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static Windows.Window MainWindow => Core.Application.MainWindow;
         public static bool? ShowModalWindow(System.Windows.Window formToShow) => Core.Application.ShowModalWindow(formToShow);
         public static void ShowModelessWindow(System.Windows.Window formToShow) => Core.Application.ShowModelessWindow(formToShow);
+    }
+
+    public partial class DocumentCollection
+    {
+        /// <summary>
+        /// Calls each handler in turn; one that throws (a plug-in handler naming a WPF window, which
+        /// doesn't load under Mono) is reported as the host reports it, and the rest still run.
+        /// </summary>
+        void Raise(DocumentCollectionEventHandler handler, Document doc)
+        {
+            if (handler == null) return;
+            var e = new DocumentCollectionEventArgs(doc);
+            foreach (DocumentCollectionEventHandler h in handler.GetInvocationList())
+            {
+                try { h(this, e); }
+                catch (System.Exception ex) { Host.Write($"\n; 错误: {ex.GetType().FullName}: {ex.Message}"); }
+            }
+        }
     }
 
     public partial class AcadApplication
