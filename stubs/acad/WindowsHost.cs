@@ -1,7 +1,8 @@
 // Stand-in for the CAD host's window calls (Application.ShowModalWindow, ShowModelessWindow,
-// MainWindow) and the file paths of its late-bound preferences, written from what the project's
+// MainWindow) and the plot style folder of its late-bound preferences, written from what the project's
 // files call; not the maker's code. WPF windows are shown by WPF itself; the stand-in host has no
-// main window of its own, so its handle is zero.
+// main window of its own, so its handle is zero. A document event handler that throws is reported and
+// the rest still run.
 using System;
 
 namespace Autodesk.AutoCAD.Windows
@@ -33,15 +34,49 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static void ShowModelessWindow(System.Windows.Window formToShow) => Core.Application.ShowModelessWindow(formToShow);
     }
 
+    public partial class DocumentCollection
+    {
+        /// <summary>
+        /// Calls each handler in turn; one that throws (a plug-in handler naming a WPF window, which
+        /// doesn't load under Mono) is reported as the host reports it, and the rest still run.
+        /// </summary>
+        void Raise(DocumentCollectionEventHandler handler, Document doc)
+        {
+            if (handler == null) return;
+            var e = new DocumentCollectionEventArgs(doc);
+            foreach (DocumentCollectionEventHandler h in handler.GetInvocationList())
+            {
+                try { h(this, e); }
+                catch (System.Exception ex) { Host.Write($"\n; 错误: {ex.GetType().FullName}: {ex.Message}"); }
+            }
+        }
+    }
+
     public partial class AcadApplication
     {
         /// <summary>The folder the host program runs from.</summary>
         public string Path => AppDomain.CurrentDomain.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar);
     }
 
-    /// <summary>Plot style tables are looked for in these folders (';'-separated); the plotter configuration folder is in PlotterFolders.cs.</summary>
+    /// <summary>
+    /// Plot style tables are looked for in the STYLESDIR folders (';'-separated), a session
+    /// variable that starts from the environment variable of that name, else "Plot Styles" in the
+    /// printer configuration folder.
+    /// </summary>
     public partial class AcadPreferencesFiles
     {
-        public string PrinterStyleSheetPath { get; set; } = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Plotters", "Plot Styles");
+        public string PrinterStyleSheetPath
+        {
+            get
+            {
+                if (!Core.Application.SessionVariables.ContainsKey("STYLESDIR"))
+                {
+                    var dir = Environment.GetEnvironmentVariable("STYLESDIR");
+                    Core.Application.SessionVariables["STYLESDIR"] = string.IsNullOrEmpty(dir) ? System.IO.Path.Combine(PrinterConfigPath, "Plot Styles") : dir;
+                }
+                return (string)Core.Application.GetSystemVariable("STYLESDIR");
+            }
+            set => Core.Application.SetSystemVariable("STYLESDIR", value);
+        }
     }
 }
