@@ -197,7 +197,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal static void Load(Database host, BlockTableRecord xref)
-            => Load(host, xref, Path.GetDirectoryName(host.Filename ?? ""), new List<string> { string.IsNullOrEmpty(host.Filename) ? "" : Path.GetFullPath(host.Filename) });
+            => Load(host, xref, string.IsNullOrEmpty(host.Filename) ? "" : Path.GetDirectoryName(host.Filename), new List<string> { string.IsNullOrEmpty(host.Filename) ? "" : Path.GetFullPath(host.Filename) });
 
         /// <summary>Reads the xref's file into its definition; a file already in the chain of parents is circular and not loaded.</summary>
         static void Load(Database host, BlockTableRecord xref, string folder, List<string> chain)
