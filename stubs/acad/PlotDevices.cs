@@ -54,14 +54,9 @@ namespace Autodesk.AutoCAD.PlottingServices
         public MediaBounds GetMediaBounds(string canonicalName) { var m = Media(canonicalName); return new MediaBounds(new Point2d(m.w, m.h)); }
         internal string GetLocaleMediaName(string canonicalName) => Media(canonicalName).locale;
 
-        /// <summary>The plotter folders: PRINTERCONFIGDIR (a ;-list), else the stand-in's own folder under the user's settings.</summary>
+        /// <summary>The plotter folders: PRINTERCONFIGDIR, a ;-list (PlotterFolders.cs sets it for the session).</summary>
         internal static IEnumerable<string> PlotterFolders()
-        {
-            string dirs = null;
-            try { dirs = ApplicationServices.Core.Application.GetSystemVariable("PRINTERCONFIGDIR") as string; } catch (Runtime.Exception) { }
-            if (string.IsNullOrWhiteSpace(dirs)) dirs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "acad", "Plotters");
-            return dirs.Split(';').Select(d => d.Trim().Trim('"')).Where(Directory.Exists);
-        }
+            => Convert.ToString(ApplicationServices.Core.Application.GetSystemVariable("PRINTERCONFIGDIR")).Split(';').Select(d => d.Trim().Trim('"')).Where(Directory.Exists);
 
         /// <summary>A device by .pc3 path or by name in the plotter folders; null when there is none.</summary>
         internal static PlotConfig Find(string deviceName)
