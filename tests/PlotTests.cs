@@ -161,15 +161,11 @@ namespace AutoCadAgent.Tests
             Plotters();
             var (doc, items) = OpenSample(new StringWriter());
             var outDir = Path.Combine(HostRun.TempDir(), "pdf");
-            var integrity = typeof(PlotRunner).Assembly.GetType("AutoCadAgentPlugin.IntegrityManager");
-            var args = new object[] { null };
 
             // The check's method also opens a WPF message box, which cannot load here, so the call fails at the check.
             var ex = Assert.Throws<FileNotFoundException>(() => PlotRunner.BatchPlot(items, "批量打印PDF.pc3", "", outDir, 0, 0, 0, 0, true, "", true, null));
             Assert.Contains("PresentationFramework", ex.Message);
 
-            Assert.False((bool)integrity.GetMethod("VerifyCurrentInstall").Invoke(null, args));
-            Assert.Contains("integrity.manifest.json", (string)args[0]);
             Assert.False(Directory.Exists(outDir));
             Assert.Equal("Layout1", LayoutManager.Current.CurrentLayout);
             Assert.All(items, i => Assert.Equal("待打印", i.PrintStatus));

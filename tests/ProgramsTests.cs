@@ -68,7 +68,7 @@ public class ProgramsTests
         Assert.Equal("meta_data{\n}\n", File.ReadAllText(Path.Combine(tmp, "b.txt")));
 
         var text = "meta_data{\n user_defined_paper=\"A3\"\n}\n";
-        typeof(AutoCadAgentPlugin.LicenseManager).Assembly.GetType("AutoCadAgentPlugin.CadPiaFile", true).GetMethod("WriteText").Invoke(null, new object[] { pmp, text });
+        AutoCadAgentPlugin.CadPiaFile.WriteText(pmp, text);
         Assert.StartsWith("Decompressed", Run("PmpTool", $"\"{pmp}\" \"{txt}\" decompress"));
         Assert.Equal(text, File.ReadAllText(txt));
     }

@@ -72,11 +72,6 @@ namespace AutoCadAgent.Tests
             return ((BlockReference)tr.GetObject(refId, OpenMode.ForRead)).BlockTableRecord;
         }
 
-        static object Call(string type, string method, params object[] args)
-            => typeof(InfoBlockManager).Assembly.GetType("AutoCadAgentPlugin." + type)
-                .GetMethod(method, BindingFlags.Public | BindingFlags.Static, null, args.Select(a => a.GetType()).ToArray(), null)
-                .Invoke(null, args);
-
         [Fact]
         public void DrawRegionRect_MarksTheNameRegionInTheFrameAndExtractsItsText()
         {
@@ -134,7 +129,7 @@ namespace AutoCadAgent.Tests
         static void WritePmp(string path, string text)
         {
             File.WriteAllBytes(path, Encoding.ASCII.GetBytes("PIAFILEVERSION_2.0,PC3VER1,compress\r\npmzlibcodec").Concat(new byte[12]).Concat(new byte[] { 0x78, 0xDA }).ToArray());
-            Call("CadPiaFile", "WriteText", path, text);
+            CadPiaFile.WriteText(path, text);
         }
 
         const string PmpText = "meta{\n user_defined_model_pathname=\"批量打印PDF\n}\nudm{\n media{\n  size_max_x=5000.0\n  size{\n   0{\n    caps_type=2\n    name=\"ISO_A4_(210.00_x_297.00_MM)\n   }\n  }\n  description{\n   0{\n    caps_type=2\n    name=\"ISO_A4\n   }\n  }\n }\n}\n";
@@ -155,21 +150,21 @@ namespace AutoCadAgent.Tests
             var pmp = Path.Combine((string)CoreApp.GetSystemVariable("PRINTERDESCDIR"), "批量打印PDF.pmp");
             WritePmp(pmp, PmpText);
 
-            Assert.Equal(1, Call("CustomSheetFrameService", "RestoreMissingCustomSheetsFromActiveDocument", true));
+            Assert.Equal(1, CustomSheetFrameService.RestoreMissingCustomSheetsFromActiveDocument(true));
             Assert.Contains("[自定义图幅] 已从当前图纸恢复 1 个自定义图幅纸张", output.ToString());
             var cache = CustomSheetSizeStore.LoadCache();
             var item = Assert.Single(cache.Items);
             Assert.Equal(("管线总图", 500.0, 1000.0), (item.Name, item.Width, item.Height));
             Assert.Equal(new[] { Paper }, cache.ManagedPaperNames);
 
-            var text = (string)Call("CadPiaFile", "ReadText", pmp);
+            var text = CadPiaFile.ReadText(pmp);
             Assert.Contains("name=\"ISO_A4_(210.00_x_297.00_MM)", text);
             Assert.Contains("   1{\n    caps_type=2\n    name=\"" + Paper + "\n    localized_name=\"管线总图 (500 x 1000毫米)", text);
             Assert.Contains("media_bounds_urx=500.0", text);
 
             Assert.Empty(PlotterCustomPaperService.SyncCustomPapers(CustomSheetSizeStore.LoadCache()));
-            Assert.Equal(0, Call("CustomSheetFrameService", "RestoreMissingCustomSheetsFromActiveDocument", true));
-            text = (string)Call("CadPiaFile", "ReadText", pmp);
+            Assert.Equal(0, CustomSheetFrameService.RestoreMissingCustomSheetsFromActiveDocument(true));
+            text = CadPiaFile.ReadText(pmp);
             Assert.Single(Regex.Matches(text, Regex.Escape("name=\"" + Paper + "\n")));
             Assert.Single(Regex.Matches(text, "printable_area=500000.0"));
         }
@@ -236,7 +231,7 @@ namespace AutoCadAgent.Tests
                 .Replace(" }\n}\n", "  source{\n   Roll_Source_1{\n    entry{\n     36_INCH_ROLL{\n      size_names{\n      }\n     }\n    }\n   }\n  }\n }\n}\n") + "\0";
             var items = new List<CustomSheetSizeItem> { new CustomSheetSizeItem { Name = "长图", Width = 1000, Height = 500 } };
 
-            var result = (string)Call("PmpCustomPaperTextEditor", "SyncCustomPapers", text, items, new List<string> { stale }, new List<string> { Paper });
+            var result = PmpCustomPaperTextEditor.SyncCustomPapers(text, items, new List<string> { stale }, new List<string> { Paper });
 
             Assert.DoesNotContain(stale, result);
             Assert.Contains("   0{\n    caps_type=2\n    name=\"ISO_A4_(210.00_x_297.00_MM)\n   }\n   1{\n    caps_type=2\n    name=\"" + Paper + "\n    localized_name=\"长图 (500 x 1000毫米)", result);
