@@ -182,9 +182,11 @@ namespace Autodesk.AutoCAD
             doc?.RaiseCommandWillStart(name);
             try
             {
-                method.Invoke(target, method.GetParameters().Length == 1 ? new object[] { doc } : null);
+                // A host command that returns false was cancelled.
+                var done = method.Invoke(target, method.GetParameters().Length == 1 ? new object[] { doc } : null);
                 if (doc != null) doc.CommandInProgress = "";
-                doc?.RaiseCommandEnded(name);
+                if (done is false) doc?.RaiseCommandCancelled(name);
+                else doc?.RaiseCommandEnded(name);
             }
             catch (TargetInvocationException ex)
             {

@@ -20,15 +20,15 @@ namespace Autodesk.AutoCAD
             return doc;
         }
 
-        /// <summary>Draws a closed rectangle from two corners (in the UCS) on the current layer of the current space.</summary>
+        /// <summary>Draws a closed rectangle from two corners (in the UCS) on the current layer of the current space; false when cancelled.</summary>
         [HostCommand("RECTANG")]
-        static void Rectang(Document doc)
+        static bool Rectang(Document doc)
         {
             var ed = doc.Editor;
             var first = ed.GetPoint(new PromptPointOptions("\n指定第一个角点:"));
-            if (first.Status != PromptStatus.OK) return;
+            if (first.Status != PromptStatus.OK) return false;
             var other = ed.GetCorner(new PromptCornerOptions("\n指定另一个角点:", first.Value));
-            if (other.Status != PromptStatus.OK) return;
+            if (other.Status != PromptStatus.OK) return false;
             var a = first.Value.TransformBy(ed.CurrentUserCoordinateSystem);
             var b = other.Value.TransformBy(ed.CurrentUserCoordinateSystem);
             var db = doc.Database;
@@ -46,6 +46,7 @@ namespace Autodesk.AutoCAD
                 tr.AddNewlyCreatedDBObject(pl, true);
                 tr.Commit();
             }
+            return true;
         }
     }
 }
