@@ -107,16 +107,21 @@ namespace AutoCadAgent.Tests
             Directory.CreateDirectory(outDir);
             string Split(PrintItem frame)
             {
-                var path = Path.Combine(outDir, Call("BuildSplitFileBaseName", frame) + ".dwg");
-                // As SplitOneModelFrameByCommand does, short of its font step (a WPF window's).
+                // As SplitDocumentByFrames and SplitOneModelFrameByCommand do, short of their font step (a WPF window's).
+                var path = (string)Call("EnsureUniquePath", Path.Combine(outDir, Call("BuildSplitFileBaseName", frame) + ".dwg"));
                 session.GetType().GetMethod("Split").Invoke(session, new object[] { frame, path });
                 Call("ProcessOutputXrefsAndRestoreLayers", path, outDir, "plan", context, true);
                 return path;
             }
 
-            var out1 = Split(Frame(1, "Model", frame1, Point3d.Origin, new Point3d(420, 0, 0), new Point3d(0, 297, 0)));
+            // Both frames get one output name; the second is written beside the first, not over it.
+            var item1 = Frame(1, "Model", frame1, Point3d.Origin, new Point3d(420, 0, 0), new Point3d(0, 297, 0));
             double c = Math.Cos(Math.PI / 4), s = Math.Sin(Math.PI / 4);
-            var out2 = Split(Frame(2, "Model", frame2, new Point3d(1000, 0, 0), new Point3d(1000 + 420 * c, 420 * s, 0), new Point3d(1000 - 297 * s, 297 * c, 0)));
+            var item2 = Frame(2, "Model", frame2, new Point3d(1000, 0, 0), new Point3d(1000 + 420 * c, 420 * s, 0), new Point3d(1000 - 297 * s, 297 * c, 0));
+            item1.OutputFileName = item2.OutputFileName = "A3";
+            var out1 = Split(item1);
+            var out2 = Split(item2);
+            Assert.Equal(new[] { "A3.dwg", "A3_1.dwg" }, new[] { Path.GetFileName(out1), Path.GetFileName(out2) });
             var empty = Assert.Throws<TargetInvocationException>(() => Split(Frame(3, "Model", ObjectId.Null, new Point3d(5000, 0, 0), new Point3d(5420, 0, 0), new Point3d(5000, 297, 0))));
 
             Assert.Equal("No objects selected in frame range.", empty.InnerException.Message);

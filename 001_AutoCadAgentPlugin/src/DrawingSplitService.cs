@@ -33,7 +33,7 @@ namespace AutoCadAgentPlugin
                         try
                         {
                             string baseName = BuildSplitFileBaseName(printItem);
-                            string outputPath = System.IO.Path.Combine(outputDir, baseName + ".dwg");
+                            string outputPath = EnsureUniquePath(System.IO.Path.Combine(outputDir, baseName + ".dwg"));
                             Log("开始拆分: file=" + doc.Name + ", frameIndex=" + printItem.Index.ToString() + ", output=" + outputPath + ", space=" + printItem.SpaceType + "/" + printItem.SpaceName);
                             SplitOneFrame(doc, printItem, outputPath, outputDir, sourceBaseName, context, ref modelSession);
                             Log("拆分成功: " + outputPath);
