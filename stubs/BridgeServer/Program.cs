@@ -33,11 +33,16 @@ static class BridgeServer
             catch (Exception ex) { (status, reply) = (400, Error("bad body: " + ex.Message)); }
             Console.WriteLine(ctx.Request.HttpMethod + " " + ctx.Request.Url.AbsolutePath + " -> " + status);
             var bytes = Encoding.UTF8.GetBytes(reply.ToString(Formatting.None));
-            ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = "application/json; charset=utf-8";
-            ctx.Response.ContentLength64 = bytes.Length;
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            try
+            {
+                ctx.Response.StatusCode = status;
+                ctx.Response.ContentType = "application/json; charset=utf-8";
+                ctx.Response.ContentLength64 = bytes.Length;
+                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                ctx.Response.Close();
+            }
+            // The listener has already answered a request it refused itself (a POST without a length gets 411).
+            catch (ObjectDisposedException) { Console.WriteLine("  answered by the listener"); }
         }
     }
 
