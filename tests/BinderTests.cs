@@ -21,8 +21,12 @@ public class BinderTests
 
     static string Run(string script, string drawing) => HostRun.RunWithPlugin("NETLOAD " + BinderDll + "\n" + script, drawing);
 
-    /// <summary>host.dwg: block B (2 entities) inserted once, xref REF (ref.dwg, a line and a circle) attached and loaded, and a proxy with graphics.</summary>
-    string Sample()
+    /// <summary>
+    /// host.dwg: block B (2 entities) inserted once, xref REF (ref.dwg, a line and a circle; nested, also
+    /// xref NEST: nest.dwg by a relative path, one line) attached, and a proxy with graphics. The xref is
+    /// loaded when the host opens the drawing.
+    /// </summary>
+    string Sample(bool nested = false)
     {
         string xref = Path.Combine(tmp, "ref.dwg"), host = Path.Combine(tmp, "host.dwg");
         using (var x = new Database(true, true))
@@ -30,6 +34,17 @@ public class BinderTests
             var ms = (BlockTableRecord)SymbolUtilityServices.GetBlockModelSpaceId(x).GetObject(OpenMode.ForWrite);
             ms.AppendEntity(new Line(new Point3d(0, 0, 0), new Point3d(10, 0, 0)));
             ms.AppendEntity(new Circle(new Point3d(5, 5, 0), Vector3d.ZAxis, 2));
+            if (nested)
+            {
+                using (var n = new Database(true, true))
+                {
+                    ((BlockTableRecord)SymbolUtilityServices.GetBlockModelSpaceId(n).GetObject(OpenMode.ForWrite)).AppendEntity(new Line(Point3d.Origin, new Point3d(0, 10, 0)));
+                    n.SaveAs(Path.Combine(tmp, "nest.dwg"), DwgVersion.Current);
+                }
+                var nest = new BlockTableRecord { Name = "NEST", PathName = "nest.dwg" };
+                ((BlockTable)x.BlockTableId.GetObject(OpenMode.ForWrite)).Add(nest);
+                ms.AppendEntity(new BlockReference(Point3d.Origin, nest.ObjectId));
+            }
             x.SaveAs(xref, DwgVersion.Current);
         }
         using var db = new Database(true, true);
@@ -45,8 +60,6 @@ public class BinderTests
         space.AppendEntity(new BlockReference(Point3d.Origin, r.ObjectId));
         space.AppendEntity(new ProxyEntity { OriginalClassName = "AcDbZombie", OriginalDxfName = "ZOMBIE", ApplicationDescription = "Zombie App", DrawStream = new DrawStream { Data = new byte[] { 1, 2 } } });
         db.SaveAs(host, DwgVersion.Current);
-        db.ResolveXrefs(false, false);
-        db.Save();
         return host;
     }
 
@@ -63,7 +76,7 @@ public class BinderTests
     [Fact]
     public void NewSaveRunsTheWorkerAndSavesTheBoundFileBeside()
     {
-        var host = Sample();
+        var host = Sample(nested: true);
         var output = Run("XREFBINDNEWSAVE", host);
         var bound = Path.Combine(tmp, "host_新.dwg");
         Assert.Contains("Starting external xref bind worker: " + host, output);
@@ -73,7 +86,8 @@ public class BinderTests
         db.ReadDwgFile(bound, FileShare.Read, true, "");
         var blocks = ((BlockTable)db.BlockTableId.GetObject(OpenMode.ForRead)).Cast<ObjectId>().Select(id => (BlockTableRecord)id.GetObject(OpenMode.ForRead)).ToList();
         Assert.DoesNotContain(blocks, b => b.IsFromExternalReference);
-        Assert.Equal(2, blocks.Single(b => b.Name == "REF").Cast<ObjectId>().Count());
+        Assert.Equal(3, blocks.Single(b => b.Name == "REF").Cast<ObjectId>().Count());
+        Assert.IsType<Line>(blocks.Single(b => b.Name == "REF$0$NEST").Cast<ObjectId>().Single().GetObject(OpenMode.ForRead));
     }
 
     [Fact]

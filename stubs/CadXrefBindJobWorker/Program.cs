@@ -58,8 +58,8 @@ namespace CadXrefBindJobWorker
                         {
                             var block = (BlockTableRecord)transaction.GetObject(blockId, OpenMode.ForRead);
                             if (!block.IsFromExternalReference) continue;
-                            if (block.XrefStatus == XrefStatus.Resolved) ids.Add(blockId);
-                            else missing.Add(block.Name + " -> " + block.PathName + " (" + block.XrefStatus + ")");
+                            if (block.XrefStatus != XrefStatus.Resolved) missing.Add(block.Name + " -> " + block.PathName + " (" + block.XrefStatus + ")");
+                            else if (!block.IsDependent) ids.Add(blockId); // a nested xref is bound with its parent
                         }
                         transaction.Commit();
                     }

@@ -124,6 +124,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             if (open != null) { MdiActiveDocument = open; return open; }
             var db = new Database(false, false);
             db.ReadDwgFile(full, FileShare.Read, true, "");
+            db.ResolveXrefs(false, false); // an opened drawing shows its xrefs; a missing file stays unresolved
             var doc = AddDocument(db, full);
             doc.IsReadOnly = forReadOnly;
             return doc;
