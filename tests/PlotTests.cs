@@ -57,7 +57,7 @@ namespace AutoCadAgent.Tests
             return dir;
         }
 
-        /// <summary>A frame: border, inner border, a title block with its rows and two texts.</summary>
+        /// <summary>A frame: border (a block on the frame layer, which doesn't plot), inner border, a title block with its rows and two texts.</summary>
         static void AddFrame(Transaction tr, ObjectId spaceId, double x, double y, double w, double h, string no)
         {
             var space = (BlockTableRecord)tr.GetObject(spaceId, OpenMode.ForWrite);
@@ -67,7 +67,10 @@ namespace AutoCadAgent.Tests
                 foreach (var (px, py) in new[] { (x0, y0), (x1, y0), (x1, y1), (x0, y1) }) p.AddVertexAt(p.NumberOfVertices, new Point2d(px, py), 0, 0, 0);
                 return p;
             }
-            var parts = new List<Entity> { Rect(x, y, x + w, y + h), Rect(x + 25, y + 5, x + w - 5, y + h - 5), Rect(x + w - 185, y + 5, x + w - 5, y + 61) };
+            var border = new BlockTableRecord { Name = "AI图框-" + no };
+            ((BlockTable)tr.GetObject(space.Database.BlockTableId, OpenMode.ForWrite)).Add(border);
+            border.AppendEntity(Rect(x, y, x + w, y + h));
+            var parts = new List<Entity> { new BlockReference(Point3d.Origin, border.ObjectId) { Layer = "AI打印图框_非打印" }, Rect(x + 25, y + 5, x + w - 5, y + h - 5), Rect(x + w - 185, y + 5, x + w - 5, y + 61) };
             for (int i = 1; i < 4; i++) parts.Add(new Line(new Point3d(x + w - 185, y + 5 + 14 * i, 0), new Point3d(x + w - 5, y + 5 + 14 * i, 0)));
             parts.Add(new DBText { TextString = no, Position = new Point3d(x + w - 180, y + 9, 0), Height = 5 });
             parts.Add(new DBText { TextString = "Sheet " + no + " general arrangement", Position = new Point3d(x + w - 180, y + 23, 0), Height = 3.5 });
@@ -87,6 +90,7 @@ namespace AutoCadAgent.Tests
             var db = new Database(true, true);
             using (var tr = db.TransactionManager.StartTransaction())
             {
+                ((LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForWrite)).Add(new LayerTableRecord { Name = "AI打印图框_非打印", IsPlottable = false });
                 AddFrame(tr, SymbolUtilityServices.GetBlockModelSpaceId(db), 1000, 2000, 1261, 594, "S-01");
                 AddFrame(tr, SymbolUtilityServices.GetBlockPaperSpaceId(db), 0, 0, 297, 420, "S-02");
                 tr.Commit();
@@ -132,6 +136,10 @@ namespace AutoCadAgent.Tests
                 var size = reader.GetPageSizeWithRotation(1);
                 Assert.Equal(w * 72 / 25.4, size.Width, 0);
                 Assert.Equal(h * 72 / 25.4, size.Height, 0);
+                // The inner border, the title block and its three rows, and the two texts; not the border on the frame layer.
+                var content = Encoding.ASCII.GetString(reader.GetPageContent(1));
+                Assert.Equal(5, content.Split('\n').Count(l => l.EndsWith(" S")));
+                Assert.Contains("(" + file.Substring(0, 4) + ") Tj", content);
                 reader.Close();
             }
             Assert.Equal("Layout1", LayoutManager.Current.CurrentLayout);

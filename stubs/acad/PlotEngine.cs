@@ -2,13 +2,16 @@
 // PlotEngine, PlotInfo, PlotInfoValidator, PlotProgressDialog), written from what the project's
 // files call; not the maker's code. A plot to file writes a real file: for a PDF device a PDF with
 // one page of the media's size per page plotted (turned by the plot rotation), holding what the
-// window shows; for a .png/.jpg device a blank image of that size.
+// window shows of the layers that plot, each entity in its colour and lineweight, and the
+// document's title, device and date (info dictionary and XMP metadata); for a .png/.jpg device a
+// blank image of that size.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using CoreApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -128,7 +131,7 @@ namespace Autodesk.AutoCAD.PlottingServices
             if (_file == null || _pages.Count == 0) return;
             var name = _device.ToLowerInvariant();
             if (name.Contains("png") || name.Contains("jpg") || name.Contains("jpeg")) WriteImage(_file, _pages[0].w, _pages[0].h, name.Contains("png"));
-            else File.WriteAllBytes(_file, Pdf(_pages, Path.GetFileNameWithoutExtension(_file)));
+            else File.WriteAllBytes(_file, Pdf(_pages, Path.GetFileNameWithoutExtension(_file), _device));
         }
 
         public void EndPlot(object parameters)
@@ -174,10 +177,11 @@ namespace Autodesk.AutoCAD.PlottingServices
             string P(Point3d p) => N(ox + (p.X - lo.X) * k) + " " + N(oy + (p.Y - lo.Y) * k);
 
             var c = new StringBuilder();
-            c.Append($"q {N(ox)} {N(oy)} {N(ww * k)} {N(wh * k)} re W n 0.5 w\n");
-            foreach (var (pts, closed, text, height, angle) in strokes)
+            c.Append($"q {N(ox)} {N(oy)} {N(ww * k)} {N(wh * k)} re W n\n");
+            foreach (var (pts, closed, text, height, angle, rgb, weight) in strokes)
             {
                 if (pts.All(p => p.X < lo.X) || pts.All(p => p.X > hi.X) || pts.All(p => p.Y < lo.Y) || pts.All(p => p.Y > hi.Y)) continue;
+                c.Append(text == null ? $"{rgb} RG {N(weight * PointsPerMm)} w\n" : rgb + " rg\n");
                 if (text == null)
                     c.Append(P(pts[0]) + " m " + string.Join(" ", pts.Skip(1).Select(p => P(p) + " l")) + (closed ? " h" : "") + " S\n");
                 else
@@ -191,38 +195,83 @@ namespace Autodesk.AutoCAD.PlottingServices
             return (pw, ph, c.ToString());
         }
 
-        /// <summary>What an entity draws, in display coordinates: polylines, or a text at a point with its height and angle.</summary>
-        static IEnumerable<(Point3d[] pts, bool closed, string text, double height, double angle)> Strokes(Entity e, Matrix3d m)
+        /// <summary>
+        /// What an entity draws, in display coordinates: polylines, or a text at a point with its height
+        /// and angle, each with its colour ("r g b") and lineweight in mm. Nothing is drawn on a layer that
+        /// is off, frozen or not plotted; inside a block, layer 0 and ByBlock go by the reference's.
+        /// </summary>
+        static IEnumerable<(Point3d[] pts, bool closed, string text, double height, double angle, string rgb, double weight)> Strokes(
+            Entity e, Matrix3d m, (string layer, Color color, LineWeight weight) by = default)
         {
             if (!e.Visible) yield break;
+            var layerName = e.Layer == "0" && by.layer != null ? by.layer : e.Layer;
+            var layer = (e.Database?.LayerTableId.Target as LayerTable)?.GetIdOrNull(layerName).Target as LayerTableRecord;
+            if (layer != null && (layer.IsFrozen || (layer.IsOff || !layer.IsPlottable) && !(e is BlockReference))) yield break;
+            var color = e.Color.IsByLayer ? layer?.Color : e.Color.IsByBlock ? by.color : e.Color;
+            var weight = e.LineWeight == LineWeight.ByLayer ? layer?.LineWeight : e.LineWeight == LineWeight.ByBlock ? by.weight : e.LineWeight;
+            string rgb = Rgb(color);
+            double mm = weight >= 0 ? (int)weight / 100.0 : 0.25;
             var x = m.Apply(Vector3d.XAxis);
             switch (e)
             {
-                case Line l: yield return (new[] { l.Start.TransformBy(m), l.End.TransformBy(m) }, false, null, 0, 0); break;
-                case Polyline pl when pl.Vertices.Count > 1: yield return (pl.Vertices.Select((v, i) => pl.GetPoint3dAt(i).TransformBy(m)).ToArray(), pl.IsClosed, null, 0, 0); break;
-                case Circle ci: yield return (Enumerable.Range(0, 36).Select(i => (ci.Center + new Vector3d(Math.Cos(i * Math.PI / 18), Math.Sin(i * Math.PI / 18), 0) * ci.Radius).TransformBy(m)).ToArray(), true, null, 0, 0); break;
+                case Line l: yield return (new[] { l.Start.TransformBy(m), l.End.TransformBy(m) }, false, null, 0, 0, rgb, mm); break;
+                case Polyline pl when pl.Vertices.Count > 1: yield return (pl.Vertices.Select((v, i) => pl.GetPoint3dAt(i).TransformBy(m)).ToArray(), pl.IsClosed, null, 0, 0, rgb, mm); break;
+                case Circle ci: yield return (Enumerable.Range(0, 36).Select(i => (ci.Center + new Vector3d(Math.Cos(i * Math.PI / 18), Math.Sin(i * Math.PI / 18), 0) * ci.Radius).TransformBy(m)).ToArray(), true, null, 0, 0, rgb, mm); break;
                 case AttributeReference ar when ar.Invisible: break;
-                case DBText t: yield return (new[] { (t.HorizontalMode == TextHorizontalMode.TextLeft ? t.Position : t.AlignmentPoint).TransformBy(m) }, false, t.TextString, t.Height * x.Length, t.Rotation + Math.Atan2(x.Y, x.X)); break;
-                case MText mt: yield return (new[] { (mt.Location - new Vector3d(0, mt.TextHeight, 0)).TransformBy(m) }, false, mt.Text.Replace("\n", " "), mt.TextHeight * x.Length, mt.Rotation + Math.Atan2(x.Y, x.X)); break;
+                case DBText t: yield return (new[] { (t.HorizontalMode == TextHorizontalMode.TextLeft ? t.Position : t.AlignmentPoint).TransformBy(m) }, false, t.TextString, t.Height * x.Length, t.Rotation + Math.Atan2(x.Y, x.X), rgb, mm); break;
+                case MText mt: yield return (new[] { (mt.Location - new Vector3d(0, mt.TextHeight, 0)).TransformBy(m) }, false, mt.Text.Replace("\n", " "), mt.TextHeight * x.Length, mt.Rotation + Math.Atan2(x.Y, x.X), rgb, mm); break;
                 case Viewport vp:
                     var b = vp.BoundPoints().ToArray();
-                    yield return (new[] { b[0], new Point3d(b[1].X, b[0].Y, 0), b[1], new Point3d(b[0].X, b[1].Y, 0) }.Select(p => p.TransformBy(m)).ToArray(), true, null, 0, 0);
+                    yield return (new[] { b[0], new Point3d(b[1].X, b[0].Y, 0), b[1], new Point3d(b[0].X, b[1].Y, 0) }.Select(p => p.TransformBy(m)).ToArray(), true, null, 0, 0, rgb, mm);
                     break;
                 case BlockReference br:
                     foreach (var sub in br.BlockEntities().Where(b => !(b is AttributeDefinition)))
-                        foreach (var s in Strokes(sub, m * br.BlockTransform)) yield return s;
+                        foreach (var s in Strokes(sub, m * br.BlockTransform, (layerName, color, weight ?? LineWeight.ByLineWeightDefault))) yield return s;
                     foreach (var a in br.AttributeHandles.Select(h => br.Database.Lookup(h)).OfType<AttributeReference>())
-                        foreach (var s in Strokes(a, m)) yield return s;
+                        foreach (var s in Strokes(a, m, (layerName, color, weight ?? LineWeight.ByLineWeightDefault))) yield return s;
                     break;
             }
         }
 
-        /// <summary>A PDF 1.4 file: catalog, page tree, one page and content stream per page, Helvetica, an info dictionary.</summary>
-        static byte[] Pdf(List<(double w, double h, string content)> pages, string title)
+        /// <summary>
+        /// The colour on white paper as "r g b": true colours as they are; index 7 (white) and none black;
+        /// 1–6 the primaries, 8 and 9 and 250–255 greys; 10–249 go round the hue in 15° steps, the last
+        /// digit giving the shade (even full, odd half saturated; each pair darker).
+        /// </summary>
+        static string Rgb(Color c)
         {
-            var objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", null, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
-                "<< /Title <FEFF" + string.Concat(Encoding.BigEndianUnicode.GetBytes(title).Select(b => b.ToString("X2"))) + "> /Creator (acad stand-in plot engine) /Producer (acad stand-in) /CreationDate (D:"
-                + DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + ") >>" };
+            double r = 0, g = 0, b = 0;
+            int i = c == null ? 7 : c.IsByColor ? -1 : c.ColorIndex;
+            if (i < 0) { r = c.Red / 255.0; g = c.Green / 255.0; b = c.Blue / 255.0; }
+            else if (i >= 1 && i <= 6) { r = i == 1 || i == 2 || i == 6 ? 1 : 0; g = i >= 2 && i <= 4 ? 1 : 0; b = i >= 4 ? 1 : 0; }
+            else if (i == 8 || i == 9 || i >= 250 && i <= 255) r = g = b = i == 8 ? 0.5 : i == 9 ? 0.75 : (i - 250) / 5.0 * 0.8 + 0.2;
+            else if (i >= 10 && i <= 249)
+            {
+                double hue = (i / 10 - 1) * 15 / 60.0, v = new[] { 1, 0.65, 0.5, 0.3, 0.15 }[i % 10 / 2], sat = i % 2 == 1 ? 0.5 : 1;
+                double f(double n) { var k = (n + hue) % 6; return v - v * sat * Math.Max(0, Math.Min(Math.Min(k, 4 - k), 1)); }
+                r = f(5); g = f(3); b = f(1);
+            }
+            return N(r) + " " + N(g) + " " + N(b);
+        }
+
+        /// <summary>
+        /// A PDF 1.4 file: catalog, page tree, one page and content stream per page, Helvetica, an info
+        /// dictionary and an XMP metadata stream, both with the title, the device as creator and the date.
+        /// </summary>
+        static byte[] Pdf(List<(double w, double h, string content)> pages, string title, string device)
+        {
+            string Utf16(string t) => "<FEFF" + string.Concat(Encoding.BigEndianUnicode.GetBytes(t).Select(b => b.ToString("X2"))) + ">";
+            string Xml(string t) => string.Concat(t.Select(ch => ch > 126 || ch == '<' || ch == '&' ? "&#x" + ((int)ch).ToString("X") + ";" : ch.ToString()));
+            var now = DateTimeOffset.Now;
+            var xmp = "<?xpacket begin=\"\" id=\"W5M0MpCehiHzreSzNTczkc9d\"?>\n<x:xmpmeta xmlns:x=\"adobe:ns:meta/\"><rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\">\n"
+                + "<rdf:Description rdf:about=\"\" xmlns:dc=\"http://purl.org/dc/elements/1.1/\" xmlns:xmp=\"http://ns.adobe.com/xap/1.0/\" xmlns:pdf=\"http://ns.adobe.com/pdf/1.3/\">\n"
+                + $"<dc:title><rdf:Alt><rdf:li xml:lang=\"x-default\">{Xml(title)}</rdf:li></rdf:Alt></dc:title>\n<xmp:CreatorTool>{Xml(device)}</xmp:CreatorTool>\n"
+                + $"<xmp:CreateDate>{now.ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture)}</xmp:CreateDate>\n<pdf:Producer>acad stand-in plot engine</pdf:Producer>\n"
+                + "</rdf:Description></rdf:RDF></x:xmpmeta>\n<?xpacket end=\"r\"?>\n";
+            var objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R /Metadata 5 0 R >>", null, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
+                "<< /Title " + Utf16(title) + " /Creator " + Utf16(device) + " /Producer (acad stand-in plot engine) /CreationDate (D:"
+                + now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + ") >>",
+                $"<< /Type /Metadata /Subtype /XML /Length {xmp.Length} >>\nstream\n{xmp}endstream" };
             var kids = new List<string>();
             foreach (var (w, h, content) in pages)
             {
