@@ -95,7 +95,6 @@ namespace AutoCadAgent.Tests
                     ms.AppendEntity(new Circle(new Point3d(1250, 30, 0), Vector3d.ZAxis, 2));    // inside its bounds only
                     tr.Commit();
                 }
-                db.ResolveXrefs(false, false);
                 db.SaveAs(source, DwgVersion.Current);
             }
             var doc = Host.Start(new StringWriter(), source);

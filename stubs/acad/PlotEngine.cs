@@ -181,14 +181,13 @@ namespace Autodesk.AutoCAD.PlottingServices
             foreach (var (pts, closed, text, height, angle, rgb, weight) in strokes)
             {
                 if (pts.All(p => p.X < lo.X) || pts.All(p => p.X > hi.X) || pts.All(p => p.Y < lo.Y) || pts.All(p => p.Y > hi.Y)) continue;
-                c.Append(text == null ? $"{rgb} RG {N(weight * PointsPerMm)} w\n" : rgb + " rg\n");
                 if (text == null)
-                    c.Append(P(pts[0]) + " m " + string.Join(" ", pts.Skip(1).Select(p => P(p) + " l")) + (closed ? " h" : "") + " S\n");
+                    c.Append($"{rgb} RG {N(weight * PointsPerMm)} w\n" + P(pts[0]) + " m " + string.Join(" ", pts.Skip(1).Select(p => P(p) + " l")) + (closed ? " h" : "") + " S\n");
                 else
                 {
                     var ascii = new string(text.Select(ch => ch < 32 || ch > 126 ? '?' : ch).ToArray()).Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
                     double cs = Math.Cos(angle), sn = Math.Sin(angle);
-                    c.Append($"BT /F1 {N(height * k)} Tf {N(cs)} {N(sn)} {N(-sn)} {N(cs)} {P(pts[0])} Tm ({ascii}) Tj ET\n");
+                    c.Append($"{rgb} rg\nBT /F1 {N(height * k)} Tf {N(cs)} {N(sn)} {N(-sn)} {N(cs)} {P(pts[0])} Tm ({ascii}) Tj ET\n");
                 }
             }
             c.Append("Q\n");
@@ -225,10 +224,11 @@ namespace Autodesk.AutoCAD.PlottingServices
                     yield return (new[] { b[0], new Point3d(b[1].X, b[0].Y, 0), b[1], new Point3d(b[0].X, b[1].Y, 0) }.Select(p => p.TransformBy(m)).ToArray(), true, null, 0, 0, rgb, mm);
                     break;
                 case BlockReference br:
+                    var inner = (layerName, color, weight ?? LineWeight.ByLineWeightDefault);
                     foreach (var sub in br.BlockEntities().Where(b => !(b is AttributeDefinition)))
-                        foreach (var s in Strokes(sub, m * br.BlockTransform, (layerName, color, weight ?? LineWeight.ByLineWeightDefault))) yield return s;
+                        foreach (var s in Strokes(sub, m * br.BlockTransform, inner)) yield return s;
                     foreach (var a in br.AttributeHandles.Select(h => br.Database.Lookup(h)).OfType<AttributeReference>())
-                        foreach (var s in Strokes(a, m, (layerName, color, weight ?? LineWeight.ByLineWeightDefault))) yield return s;
+                        foreach (var s in Strokes(a, m, inner)) yield return s;
                     break;
             }
         }
