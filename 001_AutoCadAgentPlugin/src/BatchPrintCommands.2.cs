@@ -181,16 +181,20 @@ namespace AutoCadAgentPlugin
 
 			AddRuntimeCandidate(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Runtime1.01"));
 			AddRuntimeCandidate(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Runtime1.01"));
-			// Each ready fixed drive adds two Runtime1.01 locations; a drive that throws is
-			// skipped so the rest of the scan continues.
+			// The ready fixed drive that holds Program Files adds two Runtime1.01 locations under
+			// its Program Files folders; a drive that throws is skipped so the rest of the scan
+			// continues.
+			string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+			string programFilesRoot = string.IsNullOrEmpty(programFiles) ? string.Empty : Path.GetPathRoot(programFiles);
 			foreach (var drive in System.IO.DriveInfo.GetDrives())
 			{
 				try
 				{
 					if (!drive.IsReady || drive.DriveType != System.IO.DriveType.Fixed) continue;
 					string root = drive.RootDirectory.FullName;
+					if (!string.Equals(root, programFilesRoot, StringComparison.OrdinalIgnoreCase)) continue;
 					AddRuntimeCandidate(Path.Combine(root, "Program Files", "Runtime1.01"));
-					AddRuntimeCandidate(Path.Combine(root, "Runtime1.01"));
+					AddRuntimeCandidate(Path.Combine(root, "Program Files (x86)", "Runtime1.01"));
 				}
 				catch
 				{
