@@ -226,7 +226,7 @@ namespace AutoCadAgentPlugin
                         {
                             shouldPick = true;
                         }
-                        else if (isNonPrintLayer && localArea > bestArea)
+                        else if (isNonPrintLayer && bestLayer != PrintFrameLayerName && localArea > bestArea)
                         {
                             shouldPick = true;
                         }
