@@ -269,11 +269,11 @@ namespace AutoCadAgentPlugin
         {
             info = null;
             string blockName = bref.Name;
-            // Names starting with '*' are re-read from the referenced BlockTableRecord; the
-            // original name is kept when that object can't be read as one.
+            // Names starting with '*' are re-read from the dynamic block's defining
+            // BlockTableRecord; the original name is kept when that object can't be read as one.
             if (blockName.StartsWith("*", StringComparison.Ordinal))
             {
-                var btr = tr.GetObject(bref.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
+                var btr = tr.GetObject(bref.DynamicBlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
                 blockName = btr?.Name ?? blockName;
             }
 
