@@ -409,7 +409,7 @@ namespace AutoCadAgentPlugin
                         activeVp.CenterPoint = sourceView.CenterPoint;
                         activeVp.Height = sourceView.Height;
                         activeVp.Width = sourceView.Width;
-                        activeVp.ViewTwist = -GetFrameAngle(frame, sourceView.ViewTwist);
+                        activeVp.ViewTwist = -GetFrameAngle(frame, -sourceView.ViewTwist);
                     }
                 }
                 Log("Model view direction written");
