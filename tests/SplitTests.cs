@@ -175,6 +175,56 @@ namespace AutoCadAgent.Tests
         }
 
         [Fact]
+        public void XrefsOfOneFileNameInTwoFoldersKeepTheirOwnCopies()
+        {
+            var dir = HostRun.TempDir();
+            var source = Path.Combine(dir, "src", "plan.dwg");
+            using (var db = new Database(true, true))
+            {
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+                    foreach (var (folder, radius) in new[] { ("a", 1), ("b", 2) })
+                    {
+                        var path = Path.Combine(dir, "src", folder, "base.dwg");
+                        Directory.CreateDirectory(Path.GetDirectoryName(path));
+                        using (var x = new Database(true, true))
+                        {
+                            using (var xtr = x.TransactionManager.StartTransaction())
+                            {
+                                ((BlockTableRecord)xtr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(x), OpenMode.ForWrite)).AppendEntity(new Circle(Point3d.Origin, Vector3d.ZAxis, radius));
+                                xtr.Commit();
+                            }
+                            x.SaveAs(path, DwgVersion.Current);
+                        }
+                        var xref = new BlockTableRecord { Name = folder, PathName = path };
+                        ((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite)).Add(xref);
+                        ms.AppendEntity(new BlockReference(Point3d.Origin, xref.ObjectId));
+                    }
+                    tr.Commit();
+                }
+                db.SaveAs(source, DwgVersion.Current);
+            }
+            var doc = Host.Start(new StringWriter(), source);
+            var outDir = Path.Combine(dir, "out");
+            var output = Path.Combine(outDir, "A-01.dwg");
+            Directory.CreateDirectory(outDir);
+            File.Copy(source, output);
+
+            Call("ProcessOutputXrefsAndRestoreLayers", output, outDir, "plan", Call("CreateSplitXrefContext", doc.Database), false);
+
+            using var o = new Database(false, true);
+            o.ReadDwgFile(output, FileOpenMode.OpenForReadAndAllShare, true, "");
+            using var otr = o.TransactionManager.StartTransaction();
+            var bt = (BlockTable)otr.GetObject(o.BlockTableId, OpenMode.ForRead);
+            foreach (var (name, radius) in new[] { ("a", 1), ("b", 2) })
+            {
+                var copy = Path.Combine(outDir, ((BlockTableRecord)otr.GetObject(bt[name], OpenMode.ForRead)).PathName);
+                Assert.Equal(radius, Assert.Single(Space(copy, BlockTableRecord.ModelSpace).OfType<Circle>()).Radius);
+            }
+        }
+
+        [Fact]
         public void OutputNamesAreMadeSafeAndFallBackToTheIndex()
         {
             Assert.Equal("A_B", Call("BuildSplitFileBaseName", new PrintItem { Index = 2, OutputFileName = "A/B. " }));

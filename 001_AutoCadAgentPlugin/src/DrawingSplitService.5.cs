@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 namespace AutoCadAgentPlugin
@@ -741,7 +742,7 @@ namespace AutoCadAgentPlugin
         private static string CopySingleXrefFile(string sourcePath, string xrefFolder, string xrefPath, HashSet<string> copied)
         {
             string sourceFull = Path.GetFullPath(sourcePath);
-            string destPath = Path.Combine(xrefFolder, GetXrefRelativeCopyPath(sourcePath, xrefPath));
+            string destPath = GetUniqueXrefDestPath(Path.Combine(xrefFolder, GetXrefRelativeCopyPath(sourcePath, xrefPath)), sourceFull, copied);
             if (!copied.Add(sourceFull))
             {
                 return destPath;
@@ -753,6 +754,25 @@ namespace AutoCadAgentPlugin
             TryClearReadOnlyAttribute(destPath);
             File.Copy(sourcePath, destPath, true);
             return destPath;
+        }
+
+        private static readonly ConditionalWeakTable<HashSet<string>, Dictionary<string, string>> CopiedXrefDestinations = new ConditionalWeakTable<HashSet<string>, Dictionary<string, string>>();
+
+        private static string GetUniqueXrefDestPath(string destPath, string sourceFull, HashSet<string> copied)
+        {
+            Dictionary<string, string> owners = CopiedXrefDestinations.GetValue(copied, _ => new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase));
+            string dir = Path.GetDirectoryName(destPath) ?? "";
+            string name = Path.GetFileNameWithoutExtension(destPath);
+            string ext = Path.GetExtension(destPath);
+            string candidate = destPath;
+            string owner;
+            for (int i = 2; owners.TryGetValue(Path.GetFullPath(candidate), out owner) && !string.Equals(owner, sourceFull, StringComparison.OrdinalIgnoreCase); i++)
+            {
+                candidate = Path.Combine(dir, name + "_" + i + ext);
+            }
+
+            owners[Path.GetFullPath(candidate)] = sourceFull;
+            return candidate;
         }
 
         /// <summary>
