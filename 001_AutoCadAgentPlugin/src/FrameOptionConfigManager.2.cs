@@ -168,8 +168,8 @@ namespace AutoCadAgentPlugin
                 }
 
                 // 忽略大小写
-                config.浙江图幅 = new Dictionary<string, string>(config.浙江图幅, StringComparer.OrdinalIgnoreCase);
-                config.自定义图幅 = new Dictionary<string, string>(config.自定义图幅, StringComparer.OrdinalIgnoreCase);
+                config.浙江图幅 = NormalizeKeys(config.浙江图幅);
+                config.自定义图幅 = NormalizeKeys(config.自定义图幅);
 
                 return config;
             }
@@ -214,6 +214,16 @@ namespace AutoCadAgentPlugin
 
             // 自定义图幅默认留空，可在 JSON 中手工填写
             return cfg;
+        }
+
+        private static Dictionary<string, string> NormalizeKeys(Dictionary<string, string> source)
+        {
+            var normalized = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var pair in source)
+            {
+                normalized[NormalizeSheetName(pair.Key)] = pair.Value;
+            }
+            return normalized;
         }
 
         private static void AddZhejiangMapping(FrameOptionConfig cfg, string source, string target)
