@@ -58,8 +58,8 @@ namespace AutoCadAgentPlugin
         }
 
         /// <summary>
-        /// A missing, unreadable or unparsable file yields an empty cache, so the next save
-        /// rewrites the file with only the new entry.
+        /// A missing or unparsable file yields an empty cache, so the next save rewrites the file
+        /// with only the new entry; a file that cannot be read throws.
         /// </summary>
         private static FrameRegionTemplateCacheFile LoadCacheUnsafe()
         {
@@ -71,6 +71,14 @@ namespace AutoCadAgentPlugin
                 string json = File.ReadAllText(_cacheFile);
                 var cache = JsonConvert.DeserializeObject<FrameRegionTemplateCacheFile>(json);
                 return cache ?? new FrameRegionTemplateCacheFile();
+            }
+            catch (IOException)
+            {
+                throw;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                throw;
             }
             catch
             {
@@ -183,7 +191,10 @@ namespace AutoCadAgentPlugin
 
             lock (_sync)
             {
-                var cache = LoadCacheUnsafe();
+                FrameRegionTemplateCacheFile cache;
+                try { cache = LoadCacheUnsafe(); }
+                catch (IOException) { return null; }
+                catch (UnauthorizedAccessException) { return null; }
                 var entry = cache.Templates.FirstOrDefault(x =>
                     string.Equals(NormalizeSheetName(x.SheetName), normalized, StringComparison.OrdinalIgnoreCase));
 
