@@ -125,13 +125,13 @@ namespace AutoCadAgentPlugin
                 }
                 ed.WriteMessage($"[DEBUG] deleted={deleted}");
 
-                // 先应用块定义缩放，再交给外层 BlockReference 的整体缩放处理，避免相对图框变形。
+                // 局部坐标已去除缩放，直接交给外层 BlockReference 的整体缩放处理，避免相对图框变形。
                 var drawRect = new[]
                 {
-                    localRect1to1[0] * frameScale,
-                    localRect1to1[1] * frameScale,
-                    localRect1to1[2] * frameScale,
-                    localRect1to1[3] * frameScale
+                    localRect1to1[0],
+                    localRect1to1[1],
+                    localRect1to1[2],
+                    localRect1to1[3]
                 };
                 ed.WriteMessage($"[DEBUG] drawRect_scaled=({drawRect[0]:F2},{drawRect[1]:F2})-({drawRect[2]:F2},{drawRect[3]:F2})\n");
 
@@ -190,6 +190,7 @@ namespace AutoCadAgentPlugin
                 RegionType = regionType,
                 LayerName = layerName,
                 SourceRectId = ObjectId.Null,
+                StartHandseed = db.Handseed.Value,
                 ReopenDialogAction = reopenDialogAction
             };
 
@@ -256,7 +257,8 @@ namespace AutoCadAgentPlugin
 
                 // SelectWindow only returns objects that lie fully inside the window and are
                 // visible on screen, so off-screen text is missed.
-                var selectRect = ed.SelectWindow(new Point3d(wx1, wy1, 0), new Point3d(wx2, wy2, 0));
+                Matrix3d worldToUcs = ed.CurrentUserCoordinateSystem.Inverse();
+                var selectRect = ed.SelectWindow(new Point3d(wx1, wy1, 0).TransformBy(worldToUcs), new Point3d(wx2, wy2, 0).TransformBy(worldToUcs));
                 if (selectRect.Status != PromptStatus.OK || selectRect.Value == null)
                     return "";
 
@@ -665,8 +667,8 @@ namespace AutoCadAgentPlugin
                 return true;
             }
 
-            // Matching is a substring test, not an equality test. For example, a number text that
-            // contains "NO" anywhere, in any case, is dropped.
+            // Only a text that is exactly a label token, ignoring case and a trailing colon, is
+            // dropped.
             string[] filteredTokens = regionType switch
             {
                 "Name" => new[] { "图名", "名称", "图纸名称", "TITLE", "NAME" },
@@ -677,7 +679,7 @@ namespace AutoCadAgentPlugin
 
             foreach (var token in filteredTokens)
             {
-                if (!string.IsNullOrWhiteSpace(token) && normalizedText.IndexOf(token, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (!string.IsNullOrWhiteSpace(token) && string.Equals(normalizedText.TrimEnd(':', '：'), token, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
@@ -786,13 +788,13 @@ namespace AutoCadAgentPlugin
                     var btr = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead);
                     ObjectId sourceRectId = ObjectId.Null;
 
-                    // The scan keeps the last closed four-vertex polyline in the current space. If
-                    // RECTANG produced nothing, an older rectangle can be picked up instead.
+                    // The scan keeps the last closed four-vertex polyline created in the current
+                    // space since the flow started.
                     foreach (ObjectId id in btr)
                     {
                         var poly = tr.GetObject(id, OpenMode.ForRead, false) as Polyline;
                         if (poly == null || poly.IsErased) continue;
-                        if (!poly.Closed || poly.NumberOfVertices != 4) continue;
+                        if (!poly.Closed || poly.NumberOfVertices != 4 || id.Handle.Value < pending.StartHandseed) continue;
 
                         // 选最近新增的合法矩形（当前命令刚生成的矩形通常排在末尾）
                         sourceRectId = id;
@@ -1089,8 +1091,8 @@ namespace AutoCadAgentPlugin
                     return;
                 if (!IsLayerVisible(bref.Database, tr, bref.Layer, layerVisibleCache))
                     return;
-                // 使用块参照的ObjectId的字符串表示来防止处理同一个块参照多次
-                string blockRefIdStr = bref.ObjectId.ToString();
+                // 使用块参照的ObjectId与父级变换的字符串表示来防止处理同一个块参照多次
+                string blockRefIdStr = bref.ObjectId.ToString() + "|" + parentTransform.ToString();
                 if (processedBlocks.Contains(blockRefIdStr))
                     return; // 已处理过这个块参照，跳过以防止无限递归
                 processedBlocks.Add(blockRefIdStr);
@@ -1167,6 +1169,7 @@ namespace AutoCadAgentPlugin
             public string RegionType { get; set; }
             public string LayerName { get; set; }
             public ObjectId SourceRectId { get; set; } = ObjectId.Null;
+            public long StartHandseed { get; set; }
             public Action ReopenDialogAction { get; set; }
         }
     }
