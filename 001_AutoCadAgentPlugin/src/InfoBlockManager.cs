@@ -216,6 +216,7 @@ namespace AutoCadAgentPlugin
             public string RegionType { get; set; }
             public string LayerName { get; set; }
             public ObjectId SourceRectId { get; set; } = ObjectId.Null;
+            public long StartHandseed { get; set; }
             public Action ReopenDialogAction { get; set; }
         }
 
@@ -411,6 +412,7 @@ namespace AutoCadAgentPlugin
                 RegionType = regionType,
                 LayerName = targetLayer,
                 SourceRectId = ObjectId.Null,
+                StartHandseed = db.Handseed.Value,
                 ReopenDialogAction = reopenDialogAction
             };
 
@@ -458,18 +460,20 @@ namespace AutoCadAgentPlugin
                 Point3d basePt;
                 double scale;
                 double rotation;
+                Matrix3d blockTransform;
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
                     BlockReference bref = (BlockReference)tr.GetObject(blockRefId, OpenMode.ForRead);
                     basePt = bref.Position;
                     scale = SheetInfoHelper.GetScaleFromFrameBlock((BlockTableRecord)tr.GetObject(bref.BlockTableRecord, OpenMode.ForRead), tr);
                     rotation = bref.Rotation;
+                    blockTransform = bref.BlockTransform;
                     tr.Commit();
                 }
 
-                // Each corner is rotated about the insertion point: x' = x cos r - y sin r, y' = x
-                // sin r + y cos r. Only two opposite corners are rotated, so for a rotated frame
-                // the window is the axis-aligned box through those two points.
+                // Each corner is mapped through the reference's block transform, which applies its
+                // scale, rotation and insertion point. Only two opposite corners are mapped, so for
+                // a rotated frame the window is the axis-aligned box through those two points.
                 double cosR = Math.Cos(rotation);
                 double sinR = Math.Sin(rotation);
 
@@ -478,16 +482,19 @@ namespace AutoCadAgentPlugin
                 double relL = rel[0] * scale, relR = rel[2] * scale;
                 double orL = rel[1] * scale, orR = rel[3] * scale;
 
-                double p1x = basePt.X + relL * cosR - orL * sinR;
-                double p1y = basePt.Y + relL * sinR + orL * cosR;
-                double p2x = basePt.X + relR * cosR - orR * sinR;
-                double p2y = basePt.Y + relR * sinR + orR * cosR;
+                Point3d p1 = new Point3d(relL, orL, 0).TransformBy(blockTransform);
+                Point3d p2 = new Point3d(relR, orR, 0).TransformBy(blockTransform);
+                double p1x = p1.X;
+                double p1y = p1.Y;
+                double p2x = p2.X;
+                double p2y = p2.Y;
 
                 // SelectWindow works on what is visible in the current view and keeps only objects
                 // lying entirely inside the window.
+                Matrix3d worldToUcs = ed.CurrentUserCoordinateSystem.Inverse();
                 var selectionResult = ed.SelectWindow(
-                    new Point3d(p1x, p1y, 0),
-                    new Point3d(p2x, p2y, 0));
+                    new Point3d(p1x, p1y, 0).TransformBy(worldToUcs),
+                    new Point3d(p2x, p2y, 0).TransformBy(worldToUcs));
 
                 if (selectionResult.Status != PromptStatus.OK || selectionResult.Value == null) return "";
 
@@ -1170,8 +1177,9 @@ namespace AutoCadAgentPlugin
 
         /// <summary>
         /// Runs after every command in hooked documents but acts only while a transfer is pending
-        /// and the command was RECTANG. It takes the last closed four-vertex polyline in the
-        /// current space as the new rectangle and moves it to the region layer. It then prompts
+        /// and the command was RECTANG. It takes the last closed four-vertex polyline created in the
+        /// current space since the flow started as the new rectangle and moves it to the region
+        /// layer. It then prompts
         /// until the user picks an accepted frame block or cancels. Cancelling, a missing rectangle
         /// and errors all clear the pending transfer and then call its reopen action.
         /// </summary>
@@ -1207,8 +1215,9 @@ namespace AutoCadAgentPlugin
                 {
                     using (Transaction tr = db.TransactionManager.StartTransaction())
                     {
-                        // Any closed four-vertex polyline in the current space qualifies, and the
-                        // last one in enumeration order is taken as the one just drawn.
+                        // Any closed four-vertex polyline created in the current space since the
+                        // flow started qualifies, and the last one in enumeration order is taken
+                        // as the one just drawn.
                         BlockTableRecord currentSpace = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead);
                         ObjectId newestRectId = ObjectId.Null;
 
@@ -1219,7 +1228,8 @@ namespace AutoCadAgentPlugin
                                 continue;
                             }
 
-                            if (poly2.IsErased || !poly2.Closed || poly2.NumberOfVertices != 4)
+                            if (poly2.IsErased || !poly2.Closed || poly2.NumberOfVertices != 4 ||
+                                entId.Handle.Value < _pendingRegionTransfer.StartHandseed)
                             {
                                 continue;
                             }
@@ -1551,9 +1561,9 @@ namespace AutoCadAgentPlugin
                     return;
                 }
 
-                // Keyed by reference id rather than definition, so two references to the same
-                // definition are both searched, each with its own transform.
-                string blockKey = bref.ObjectId.ToString();
+                // Keyed by reference id and parent transform rather than definition, so two
+                // references to the same definition are both searched, each with its own transform.
+                string blockKey = bref.ObjectId.ToString() + "|" + parentTransform.ToString();
                 if (processedBlocks.Contains(blockKey))
                 {
                     return;

@@ -198,6 +198,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal long NextHandle = 1;
         TransactionManager _tm;
 
+        /// <summary>The handle the next new object gets.</summary>
+        public Handle Handseed => new Handle(NextHandle);
+
         public Database() : this(true, true) { }
         public Database(bool buildDefaultDrawing, bool noDocument)
         {

@@ -191,6 +191,7 @@ namespace Autodesk.AutoCAD.Geometry
         public static Matrix3d PlaneToWorld(Vector3d normal) => Identity;
         public static Matrix3d WorldToPlane(Vector3d normal) => Identity;
         public double[] ToArray() => (double[])Elements.Clone();
+        public override string ToString() => "(" + string.Join(",", Elements) + ")";
         public override bool Equals(object o) => o is Matrix3d m && System.Linq.Enumerable.SequenceEqual(m.Elements, Elements);
         public override int GetHashCode() => Elements[3].GetHashCode() ^ Elements[7].GetHashCode();
         public bool IsEqualTo(Matrix3d m) => Equals(m);
