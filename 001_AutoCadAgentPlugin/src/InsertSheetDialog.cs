@@ -143,8 +143,12 @@ namespace AutoCadAgentPlugin
             // Index 1 is the custom tab.
             if (MainTab.SelectedIndex == 1)
             {
-                // An empty custom list closes the dialog as cancelled even though OK was pressed.
-                if (CustomSheets.Count == 0)
+                // An empty custom list with nothing typed closes the dialog as cancelled even
+                // though OK was pressed.
+                if (CustomSheets.Count == 0 &&
+                    string.IsNullOrWhiteSpace(CustomName.Text) &&
+                    string.IsNullOrWhiteSpace(CustomWidth.Text) &&
+                    string.IsNullOrWhiteSpace(CustomHeight.Text))
                 {
                     DialogResult = false;
                     Close();
