@@ -225,9 +225,9 @@ namespace AutoCadAgentPlugin.Installer
 
             foreach (string candidate in printerCandidates)
             {
-                // The placeholder segments become wildcards. Only the last segment of each
-                // candidate is used as a search pattern, so for the install-folder candidates a
-                // match means a folder named Plotters exists.
+                // The placeholder segments become wildcards. Each segment of a candidate is used
+                // as a search pattern in turn, so for the install-folder candidates a match means
+                // a folder named Plotters exists.
                 string normalized = candidate
                     .Replace("20xx", "20*").Replace("Rxx.x", "R*");
 
@@ -235,10 +235,7 @@ namespace AutoCadAgentPlugin.Installer
                 // the next candidate is tried.
                 try
                 {
-                    var matches = Directory.GetDirectories(
-                        Path.GetDirectoryName(normalized),
-                        Path.GetFileName(normalized),
-                        SearchOption.TopDirectoryOnly);
+                    var matches = ExpandWildcardPath(normalized);
 
                     // When several folders match, the first one returned by the enumeration is
                     // used.
@@ -249,6 +246,23 @@ namespace AutoCadAgentPlugin.Installer
             }
 
             return null;
+        }
+
+        private static string[] ExpandWildcardPath(string path)
+        {
+            string root = Path.GetPathRoot(path);
+            var current = new List<string> { root };
+            foreach (string segment in path.Substring(root.Length).Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var next = new List<string>();
+                foreach (string dir in current)
+                {
+                    if (!Directory.Exists(dir)) continue;
+                    next.AddRange(Directory.GetDirectories(dir, segment, SearchOption.TopDirectoryOnly));
+                }
+                current = next;
+            }
+            return current.ToArray();
         }
 
         /// <summary>
