@@ -108,6 +108,8 @@ namespace AutoCadAgentPlugin
                     string safeName = MakeSafeFileName(item.OutputFileName).Replace(" ", "_");
                     string fileName = safeName + ext;
                     string outputPath = System.IO.Path.Combine(outputDir, fileName);
+                    if (System.IO.File.Exists(outputPath))
+                        System.IO.File.Delete(outputPath);
 
                     // ---- 计算打印窗口 ----
                     double titleX1 = Math.Min(item.WindowX1, item.WindowX2);
@@ -144,11 +146,19 @@ namespace AutoCadAgentPlugin
 
                     // ---- 获取当前布局的打印设置 ----
                     // 复制当前布局的 PlotSettings 再修改
-                    Layout layout = GetCurrentLayout(db);
-                    PlotSettings plSet = new PlotSettings(layout.ModelType);
-                    // Copies the layout settings into a new object passed as an override, so the
-                    // layout itself is never modified.
-                    plSet.CopyFrom(layout);
+                    Layout layout;
+                    PlotSettings plSet;
+                    ObjectId layoutId;
+                    using (Transaction layoutTr = db.TransactionManager.StartTransaction())
+                    {
+                        layout = GetCurrentLayout(db);
+                        layoutId = layout.ObjectId;
+                        plSet = new PlotSettings(layout.ModelType);
+                        // Copies the layout settings into a new object passed as an override, so the
+                        // layout itself is never modified.
+                        plSet.CopyFrom(layout);
+                        layoutTr.Commit();
+                    }
 
                     // ---- 设置打印机 ----
                     PlotSettingsValidator psv = PlotSettingsValidator.Current;
@@ -303,18 +313,20 @@ namespace AutoCadAgentPlugin
                     // NaN, so the window is left as computed.
                     TryParseMediaSize(matchedMedia, out targetMedW, out targetMedH);
 
-                    // Width and height are swapped for landscape frames because the plot is
-                    // rotated 90° further down.
-                    double targetFrameW = isLandscapePhysical ? targetMedH : targetMedW;  // 横图优先 Y
-                    double targetFrameH = isLandscapePhysical ? targetMedW : targetMedH;  // 横图优先 X
+                    // A landscape frame pairs its longer side with the media's longer side, whichever
+                    // way round the media name lists them.
+                    double targetFrameW = isLandscapePhysical ? Math.Max(targetMedW, targetMedH) : Math.Min(targetMedW, targetMedH);
+                    double targetFrameH = isLandscapePhysical ? Math.Min(targetMedW, targetMedH) : Math.Max(targetMedW, targetMedH);
                     double targetRatio = targetFrameW / targetFrameH;
 
-                    // Only the width is adjusted; the height and centre stay fixed. E.g. calcWinH
-                    // 420 and ratio 297/420 give width 297.
+                    // The window only grows, in width or height, and the centre stays fixed. E.g.
+                    // a 420 × 420 window and ratio 297/420 give height 594.
                     if (Math.Abs(calcWinW / calcWinH - targetRatio) > 0.001)
                     {
-                        // 以高度为基准调整，保留平移轴向的居中性
-                        calcWinW = calcWinH * targetRatio;
+                        if (calcWinW / calcWinH > targetRatio)
+                            calcWinH = calcWinW / targetRatio;
+                        else
+                            calcWinW = calcWinH * targetRatio;
                     }
 
                     double finalInMinX = centerX - calcWinW / 2.0;
@@ -346,7 +358,7 @@ namespace AutoCadAgentPlugin
 
                     // ---- 校验并打印 ----
                     PlotInfo pi = new PlotInfo();
-                    pi.Layout = layout.ObjectId;
+                    pi.Layout = layoutId;
                     pi.OverrideSettings = plSet;
 
                     PlotInfoValidator piv = new PlotInfoValidator();
@@ -434,13 +446,14 @@ namespace AutoCadAgentPlugin
         /// </summary>
         private static Layout GetCurrentLayout(Database db)
         {
-            // The layout is returned after its transaction ends; only its ObjectId and settings
-            // copied earlier are used afterwards.
+            // The transaction is committed so the layout stays open in the caller's outer
+            // transaction, where its settings are read.
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 LayoutManager lm = LayoutManager.Current;
                 ObjectId layoutId = lm.GetLayoutId(lm.CurrentLayout);
                 Layout layout = (Layout)tr.GetObject(layoutId, OpenMode.ForRead);
+                tr.Commit();
                 return layout;
             }
         }
@@ -580,11 +593,11 @@ namespace AutoCadAgentPlugin
             if (string.IsNullOrEmpty(mediaName)) return false;
             try
             {
-                // Reads the first "(W x H" pair; e.g. "ISO_A3_(420.00_x_297.00_MM)" fails because
-                // of the underscores, while "A3 (420.00 x 297.00 mm)" gives 420 and 297.
+                // Reads the first "(W x H" pair; e.g. "ISO_A3_(420.00_x_297.00_MM)" and
+                // "A3 (420.00 x 297.00 mm)" both give 420 and 297.
                 var match = Regex.Match(
                     mediaName,
-                    @"\((\d+\.?\d*)\s*x\s*(\d+\.?\d*)");
+                    @"\((\d+\.?\d*)[\s_]*x[\s_]*(\d+\.?\d*)");
                 if (match.Success)
                 {
                     double.TryParse(match.Groups[1].Value, out width);
