@@ -137,6 +137,7 @@ namespace AutoCadAgentPlugin
                 using (var plotDialog = new PlotProgressDialog(false, 1, true))
                 {
                     PlotEngine pe = null;
+                    Transaction layoutTr = null;
                     try
                     {
                         editor.WriteMessage($"\n[打印 {currentIndex}/{items.Count}] {item.OutputFileName}");
@@ -146,6 +147,8 @@ namespace AutoCadAgentPlugin
                         string safeName = MakeSafeFileName(item.OutputFileName).Replace(" ", "_");
                         string outputFileName = safeName + extension;
                         string fullOutputPath = System.IO.Path.Combine(outputDir, outputFileName);
+                        if (File.Exists(fullOutputPath))
+                            File.Delete(fullOutputPath);
 
                         // 设置图纸尺寸(2步)
                         string pMedia = SheetSize.GetPrinterMediaName(item.SheetSize);
@@ -182,6 +185,7 @@ namespace AutoCadAgentPlugin
                         string itemSpace = PlotViewNormalizer.IsModelItem(item) ? "Model" : item.SpaceName;
                         if (!string.IsNullOrWhiteSpace(itemSpace) && !string.Equals(LayoutManager.Current.CurrentLayout, itemSpace, StringComparison.OrdinalIgnoreCase))
                             LayoutManager.Current.CurrentLayout = itemSpace;
+                        layoutTr = db.TransactionManager.StartTransaction();
                         var layout = GetCurrentLayout(db);
                         // A fresh PlotSettings is filled from the layout and later passed as an
                         // override, so the changes below apply to this plot only and are not
@@ -251,7 +255,7 @@ namespace AutoCadAgentPlugin
                             // the log.
                             var frameAngle = Math.Atan2(adjustUy, adjustUx);
 
-                            // 裁切边距：沿图框局部 U/V 方向向内收缩
+                            // 裁切边距：沿图框局部 U/V 方向向外扩展
                             if (marginLeft > 0 || marginRight > 0 || marginTop > 0 || marginBottom > 0)
                             {
                                 var uDir = (cp1 - cp0).GetNormal();
@@ -312,18 +316,23 @@ namespace AutoCadAgentPlugin
                             // ratio becomes 0/0 = NaN; a comparison with NaN is false, so the
                             // window width is then left unchanged.
                             TryParseMediaSize(matchedMedia, out legacyExpectedWidth, out legacyExpectedHeight);
-                            double legacyExpectedLong = legacyPaperIsLandscape ? legacyExpectedHeight : legacyExpectedWidth;
-                            double legacyExpectedShort = legacyPaperIsLandscape ? legacyExpectedWidth : legacyExpectedHeight;
+                            double legacyExpectedLong = legacyPaperIsLandscape ? Math.Max(legacyExpectedWidth, legacyExpectedHeight) : Math.Min(legacyExpectedWidth, legacyExpectedHeight);
+                            double legacyExpectedShort = legacyPaperIsLandscape ? Math.Min(legacyExpectedWidth, legacyExpectedHeight) : Math.Max(legacyExpectedWidth, legacyExpectedHeight);
                             // Traced: a media that parses to width 841 and height 1189 gives a
                             // ratio of 1189/841 ≈ 1.414 for a landscape box and 841/1189 ≈ 0.707
                             // for a portrait one.
                             double legacyActualCorrectionRatio = legacyExpectedLong / legacyExpectedShort;
 
-                            // Only the width is adjusted and the height is kept; a 1200 by 800
-                            // landscape box has ratio 1.5, which differs from 1.414 by more than
-                            // 0.001, so its width becomes 800 × 1.414 ≈ 1131.
+                            // The window only grows, in width or height, so the whole box stays
+                            // inside; a 1200 by 800 landscape box has ratio 1.5, which differs from
+                            // 1.414 by more than 0.001, so its height becomes 1200 / 1.414 ≈ 849.
                             if (Math.Abs(trWindowW / trWindowH - legacyActualCorrectionRatio) > 0.001)
-                                trWindowW = trWindowH * legacyActualCorrectionRatio;
+                            {
+                                if (trWindowW / trWindowH > legacyActualCorrectionRatio)
+                                    trWindowH = trWindowW / legacyActualCorrectionRatio;
+                                else
+                                    trWindowW = trWindowH * legacyActualCorrectionRatio;
+                            }
                             var minX = windowCenterX - trWindowW / 2;
                             var maxX = windowCenterX + trWindowW / 2;
                             var minY = windowCenterY - trWindowH / 2;
@@ -410,6 +419,12 @@ namespace AutoCadAgentPlugin
                             // cleanup below.
                             try { pe.EndPlot(null); } catch { }
                             try { pe.Dispose(); } catch { }
+                        }
+
+                        if (layoutTr != null)
+                        {
+                            try { layoutTr.Commit(); } catch { }
+                            try { layoutTr.Dispose(); } catch { }
                         }
 
                         // 清理 plotDialog
@@ -600,10 +615,10 @@ namespace AutoCadAgentPlugin
                 return false;
             try
             {
-                // Matches an opening parenthesis, a number, optional whitespace, "x", optional
-                // whitespace and a second number, so a name containing "(841 x 1189" yields width
-                // 841 and height 1189.
-                var m = System.Text.RegularExpressions.Regex.Match(mediaName, @"\((\d+\.?\d*)\s*x\s*(\d+\.?\d*)");
+                // Matches an opening parenthesis, a number, optional whitespace or underscores, "x",
+                // optional whitespace or underscores and a second number, so a name containing
+                // "(841 x 1189" yields width 841 and height 1189.
+                var m = System.Text.RegularExpressions.Regex.Match(mediaName, @"\((\d+\.?\d*)[\s_]*x[\s_]*(\d+\.?\d*)");
                 if (!m.Success) return false;
                 double.TryParse(m.Groups[1].Value, out width);
                 double.TryParse(m.Groups[2].Value, out height);
@@ -624,7 +639,9 @@ namespace AutoCadAgentPlugin
             using (var tr = db.TransactionManager.StartTransaction())
             {
                 var lm = LayoutManager.Current;
-                return (Layout)tr.GetObject(lm.GetLayoutId(lm.CurrentLayout), OpenMode.ForRead);
+                var layout = (Layout)tr.GetObject(lm.GetLayoutId(lm.CurrentLayout), OpenMode.ForRead);
+                tr.Commit();
+                return layout;
             }
         }
 
