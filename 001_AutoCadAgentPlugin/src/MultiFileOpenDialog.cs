@@ -198,7 +198,15 @@ namespace AutoCadAgentPlugin
             _pendingIndex = 0;
             _isOpening = true;
             TxtStatus.Text = "已提交多文件打开任务";
-            SendCommandToAutoCad("AIBT_RUN_MULTI_FILE_OPEN ");
+            try
+            {
+                SendCommandToAutoCad("AIBT_RUN_MULTI_FILE_OPEN ");
+            }
+            catch (Exception ex)
+            {
+                FinishMultiFileOpen();
+                TxtStatus.Text = "提交多文件打开任务失败: " + ex.Message;
+            }
         }
 
         /// <summary>
@@ -1111,8 +1119,18 @@ namespace AutoCadAgentPlugin
 
         private void BeginSendCommandToAutoCad(string command)
         {
-            Dispatcher.BeginInvoke((Action)(() => SendCommandToAutoCad(command)),
-                DispatcherPriority.Background);
+            Dispatcher.BeginInvoke((Action)(() =>
+            {
+                try
+                {
+                    SendCommandToAutoCad(command);
+                }
+                catch (Exception ex)
+                {
+                    FinishMultiFileOpen();
+                    TxtStatus.Text = "提交多文件打开任务失败: " + ex.Message;
+                }
+            }), DispatcherPriority.Background);
         }
 
         /// <summary>
