@@ -344,7 +344,15 @@ namespace AutoCadAgentPlugin
             TxtStatus.Text = "已提交参照绑定任务";
             // The trailing space ends the command string, as Enter would on the AutoCAD command
             // line.
-            SendCommandToAutoCad("AIBT_RUN_MULTI_XREF_BIND ");
+            try
+            {
+                SendCommandToAutoCad("AIBT_RUN_MULTI_XREF_BIND ");
+            }
+            catch (Exception ex)
+            {
+                FinishBind();
+                TxtStatus.Text = ex.Message;
+            }
         }
 
         /// <summary>
@@ -398,6 +406,8 @@ namespace AutoCadAgentPlugin
                 return;
             }
 
+            Document oldActive = null;
+            string protectResult = "";
             try
             {
                 row.BindStatus = "绑定中";
@@ -424,7 +434,7 @@ namespace AutoCadAgentPlugin
 
                 // The target document is made active for the bind, and the earlier active document
                 // is restored afterwards. A failed switch is ignored and binding goes on.
-                var oldActive = Application.DocumentManager.MdiActiveDocument;
+                oldActive = Application.DocumentManager.MdiActiveDocument;
                 try
                 {
                     Application.DocumentManager.MdiActiveDocument = doc;
@@ -445,7 +455,6 @@ namespace AutoCadAgentPlugin
                 }
 
                 XrefBindResult result;
-                string protectResult = "";
                 // The document lock covers the undo mark, the bind and the undo back, so all three
                 // run against the same locked drawing.
                 using (doc.LockDocument())
@@ -522,8 +531,19 @@ namespace AutoCadAgentPlugin
             }
             catch (Exception ex)
             {
+                try
+                {
+                    if (oldActive != null)
+                    {
+                        Application.DocumentManager.MdiActiveDocument = oldActive;
+                    }
+                }
+                catch
+                {
+                }
+
                 row.BindStatus = "失败";
-                row.Remark = ex.Message;
+                row.Remark = CombineRemark(protectResult, ex.Message);
             }
         }
 
@@ -738,7 +758,15 @@ namespace AutoCadAgentPlugin
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                SendCommandToAutoCad(command);
+                try
+                {
+                    SendCommandToAutoCad(command);
+                }
+                catch (Exception ex)
+                {
+                    FinishBind();
+                    TxtStatus.Text = ex.Message;
+                }
             }), DispatcherPriority.Background);
         }
 
