@@ -107,6 +107,7 @@ namespace AutoCadAgentPlugin
                     double winH = wy1 - wy0;
 
                     onProgress?.Invoke(item, "打印中");
+                    using (var layoutTr = db.TransactionManager.StartTransaction())
                     try
                     {
                         var layout = GetCurrentLayout(db);
@@ -255,22 +256,25 @@ namespace AutoCadAgentPlugin
                         // The comparison on NaN is then false, so the window keeps the frame's
                         // proportions.
                         TryParseMediaSize(finalMedia, out mediaWidth, out mediaHeight);
-                        // Paper dimensions are swapped for landscape windows, so the ratio
-                        // compares like with like.
+                        // A landscape window pairs its longer side with the paper's longer side, so
+                        // the ratio compares like with like.
                         bool isLandscape = winW > winH;
-                        double paperWidthMm = isLandscape ? mediaHeight : mediaWidth;
-                        double paperHeightMm = isLandscape ? mediaWidth : mediaHeight;
+                        double paperWidthMm = isLandscape ? Math.Max(mediaWidth, mediaHeight) : Math.Min(mediaWidth, mediaHeight);
+                        double paperHeightMm = isLandscape ? Math.Min(mediaWidth, mediaHeight) : Math.Max(mediaWidth, mediaHeight);
 
                         double paperAspectRatio = paperWidthMm / paperHeightMm;
                         double viewportAspectRatio = printableFrameWidth / printableFrameHeight;
                         double scaledWidth = printableFrameWidth;
                         double scaledHeight = printableFrameHeight;
-                        // Only the width is stretched or shrunk to the paper ratio, with the
-                        // height kept. For example, a 1000×500 window on 420×297 paper becomes
-                        // about 707 wide.
+                        // The window grows in one direction to the paper ratio, so the whole
+                        // frame stays inside. For example, a 1000×500 window on 420×297 paper
+                        // becomes about 707 tall.
                         if (Math.Abs(viewportAspectRatio - paperAspectRatio) > 0.001)
                         {
-                            scaledWidth = printableFrameHeight * paperAspectRatio;
+                            if (viewportAspectRatio > paperAspectRatio)
+                                scaledHeight = printableFrameWidth / paperAspectRatio;
+                            else
+                                scaledWidth = printableFrameHeight * paperAspectRatio;
                         }
 
                         double plotMinX = frameCenterX - scaledWidth / 2;
@@ -322,13 +326,6 @@ namespace AutoCadAgentPlugin
 
                         var pageInfo = new PlotPageInfo();
 
-                        pe.BeginDocument(pi, doc.Name, null, 1, true, outputFile);
-                        pe.BeginPage(pageInfo, pi, true, null);
-                        pe.BeginGenerateGraphics(null);
-                        pe.EndGenerateGraphics(null);
-                        pe.EndPage(null);
-                        pe.EndDocument(null);
-
                         // The output can end up somewhere other than outputFile, so the drawing's
                         // folder, the desktop and the working directory are also checked for the
                         // same file name.
@@ -339,12 +336,20 @@ namespace AutoCadAgentPlugin
                             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), Path.GetFileName(outputFile)),
                             Path.Combine(Environment.CurrentDirectory, Path.GetFileName(outputFile))
                         };
+                        DateTime?[] writeTimesBefore = tryPaths.Select(p => File.Exists(p) ? (DateTime?)File.GetLastWriteTimeUtc(p) : null).ToArray();
+                        pe.BeginDocument(pi, doc.Name, null, 1, true, outputFile);
+                        pe.BeginPage(pageInfo, pi, true, null);
+                        pe.BeginGenerateGraphics(null);
+                        pe.EndGenerateGraphics(null);
+                        pe.EndPage(null);
+                        pe.EndDocument(null);
 
                         bool found = false;
                         long fileSize = 0;
-                        foreach (string tryPath in tryPaths)
+                        for (int k = 0; k < tryPaths.Length; k++)
                         {
-                            if (File.Exists(tryPath))
+                            string tryPath = tryPaths[k];
+                            if (File.Exists(tryPath) && File.GetLastWriteTimeUtc(tryPath) != writeTimesBefore[k])
                             {
                                 found = true;
                                 fileSize = new FileInfo(tryPath).Length;
@@ -445,7 +450,7 @@ namespace AutoCadAgentPlugin
             try
             {
                 // 方法1: 从标准格式解析 "A3(420.00 x 297.00毫米)"
-                var regex = System.Text.RegularExpressions.Regex.Match(mediaName, @"\((\d+\.?\d*)\s*x\s*(\d+\.?\d*)");
+                var regex = System.Text.RegularExpressions.Regex.Match(mediaName, @"\((\d+\.?\d*)[\s_]*x[\s_]*(\d+\.?\d*)");
                 if (regex.Success)
                 {
                     double.TryParse(regex.Groups[1].Value, out width);
@@ -589,13 +594,12 @@ namespace AutoCadAgentPlugin
         /// </summary>
         private static Layout GetCurrentLayout(Database db)
         {
-            // The layout is returned after its transaction is disposed, so callers must use it
-            // only as a read-only source.
-            using (var ta = db.TransactionManager.StartTransaction())
+            // The layout is opened in the caller's open transaction, so callers must keep one
+            // open while using it and use it only as a read-only source.
             {
                 var layoutManager = LayoutManager.Current;
                 ObjectId layoutId = layoutManager.GetLayoutId(layoutManager.CurrentLayout);
-                return ta.GetObject(layoutId, OpenMode.ForRead) as Layout;
+                return db.TransactionManager.GetObject(layoutId, OpenMode.ForRead, false) as Layout;
             }
         }
 
