@@ -192,12 +192,18 @@ namespace AutoCadAgentPlugin {
                         // item.
                         SwitchToItemSpace(item, layoutMgr, ed);
                         PlotViewNormalizer.ApplyFramePlotView(item, ed);
-                        var layout = GetCurrentLayout(db);
                         // The settings are a copy of the layout's own. They are passed later as
                         // OverrideSettings, so the changes below apply to this plot and are not
                         // written into the layout.
-                        var ps = new PlotSettings(layout.ModelType);
-                        ps.CopyFrom(layout);
+                        PlotSettings ps;
+                        ObjectId layoutId;
+                        using (var layoutTr = db.TransactionManager.StartTransaction()) {
+                            var layout = GetCurrentLayout(db);
+                            layoutId = layout.Id;
+                            ps = new PlotSettings(layout.ModelType);
+                            ps.CopyFrom(layout);
+                            layoutTr.Commit();
+                        }
                         var psv = PlotSettingsValidator.Current;
 
                         // The device is set first with no media, and RefreshLists then reloads the
@@ -311,19 +317,23 @@ namespace AutoCadAgentPlugin {
                         double mediaW = 0, mediaH = 0;
                         TryParseMediaSize(mediaName, out mediaW, out mediaH);
                         bool isFrameLandscape = drawWidth > drawHeight;
-                        // A landscape frame pairs its longer side with mediaH. If the media name
-                        // cannot be parsed, both sizes stay 0, the ratio is NaN, the comparison
-                        // below is false and the window is left as drawn.
-                        double mediaMax = isFrameLandscape ? mediaH : mediaW;
-                        double mediaMin = isFrameLandscape ? mediaW : mediaH;
+                        // A landscape frame pairs its longer side with the media's longer side. If
+                        // the media name cannot be parsed, both sizes stay 0, the ratio is NaN, the
+                        // comparison below is false and the window is left as drawn.
+                        double mediaMax = isFrameLandscape ? Math.Max(mediaW, mediaH) : Math.Min(mediaW, mediaH);
+                        double mediaMin = isFrameLandscape ? Math.Min(mediaW, mediaH) : Math.Max(mediaW, mediaH);
                         double mediaRatio = mediaMax / mediaMin;
                         double drawRatio = drawWidth / drawHeight;
                         double winW = drawWidth, winH = drawHeight;
-                        // Only the width is changed to match the media's aspect ratio. A 900 x 594
-                        // frame on 297 x 420 media gives a ratio of about 1.414, so the width
-                        // becomes about 840 and the height stays 594.
+                        // The window is only enlarged, in width or height, to match the media's
+                        // aspect ratio. A 900 x 594 frame on 297 x 420 media gives a ratio of about
+                        // 1.414, so the height becomes about 636 and the width stays 900.
                         if (Math.Abs(drawRatio - mediaRatio) > 0.001) {
-                            winW = winH * mediaRatio;
+                            if (drawRatio > mediaRatio) {
+                                winH = winW / mediaRatio;
+                            } else {
+                                winW = winH * mediaRatio;
+                            }
                         }
 
                         
@@ -361,12 +371,20 @@ namespace AutoCadAgentPlugin {
                         // With MatchEnabled the validator may replace the requested media with a
                         // matching one before plotting.
                         var plotInfo = new PlotInfo();
-                        plotInfo.Layout = layout.Id;
+                        plotInfo.Layout = layoutId;
                         plotInfo.OverrideSettings = ps;
                         var info2 = new PlotInfoValidator();
                         info2.MediaMatchingPolicy = MatchingPolicy.MatchEnabled;
                         info2.Validate(plotInfo);
 
+                        // 检查文件是否真的生成了（同时检查绝对路径和相对路径）
+                        string[] checkPaths = new string[] {
+                            outputPath,
+                            System.IO.Path.Combine(System.IO.Path.GetDirectoryName(doc.Name) ?? "", System.IO.Path.GetFileName(outputPath)),
+                            System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop), System.IO.Path.GetFileName(outputPath)),
+                            System.IO.Path.Combine(System.Environment.CurrentDirectory, System.IO.Path.GetFileName(outputPath)),
+                        };
+                        DateTime?[] writeTimesBefore = checkPaths.Select(p => System.IO.File.Exists(p) ? (DateTime?)System.IO.File.GetLastWriteTimeUtc(p) : null).ToArray();
                         var pi = new PlotPageInfo();
                         // The engine needs this exact order: BeginDocument, BeginPage,
                         // BeginGenerateGraphics, EndGenerateGraphics, EndPage, EndDocument.
@@ -379,22 +397,18 @@ namespace AutoCadAgentPlugin {
                         pe.EndPage(null);
                         pe.EndDocument(null);
 
-                        // 检查文件是否真的生成了（同时检查绝对路径和相对路径）
-                        string[] checkPaths = new string[] {
-                            outputPath,
-                            System.IO.Path.Combine(System.IO.Path.GetDirectoryName(doc.Name) ?? "", System.IO.Path.GetFileName(outputPath)),
-                            System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop), System.IO.Path.GetFileName(outputPath)),
-                            System.IO.Path.Combine(System.Environment.CurrentDirectory, System.IO.Path.GetFileName(outputPath)),
-                        };
-                        // The first existing path wins, checked in this order: the requested path,
-                        // the drawing's folder, the desktop and the current directory, each with
-                        // the same file name.
+                        // The first path written during this plot wins, checked in this order: the
+                        // requested path, the drawing's folder, the desktop and the current
+                        // directory, each with the same file name.
                         bool fileExists = false;
                         long fileSize = 0;
-                        foreach (var chk in checkPaths) {
-                            if (System.IO.File.Exists(chk)) {
+                        string foundPath = outputPath;
+                        for (int k = 0; k < checkPaths.Length; k++) {
+                            string chk = checkPaths[k];
+                            if (System.IO.File.Exists(chk) && System.IO.File.GetLastWriteTimeUtc(chk) != writeTimesBefore[k]) {
                                 fileExists = true;
                                 fileSize = new System.IO.FileInfo(chk).Length;
+                                foundPath = chk;
                                 break;
                             }
                         }
@@ -402,12 +416,12 @@ namespace AutoCadAgentPlugin {
                         // 验证文件有效性：打印出的 PDF 至少有几 KB（有内容），空文档通常 < 1000 字节
                         bool isFileValid = fileExists && fileSize > 1000;
 
-                        // When merging, only outputPath is queued as a merge source, and the
+                        // When merging, the file found above is queued as a merge source, and the
                         // status stays pending until the merge succeeds.
                         if (isFileValid) {
                             success++;
                             item.PrintStatus = mergeRequested ? "待合并" : "已完成";
-                            if (mergeRequested) mergeSources.Add(outputPath);
+                            if (mergeRequested) mergeSources.Add(foundPath);
                         } else {
                             failed++;
                             item.PrintStatus = "失败";
@@ -438,6 +452,7 @@ namespace AutoCadAgentPlugin {
                     }
                 }
             }
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo mergeFailure = null;
             try {
                 // Pages are merged in plotting order, which is the space-grouped order from
                 // EnumerateItemsBySpace and not the order of the input list.
@@ -449,16 +464,16 @@ namespace AutoCadAgentPlugin {
                             item.PrintStatus = "已完成";
                     }
                 }
-            } catch (Exception) {
+            } catch (Exception ex) {
                 // Items still marked as pending merge are marked as failed, and the exception is
-                // rethrown. The finally below removes the work folder before the exception leaves
-                // BatchPlot.
+                // rethrown once the layout, view and system variable are restored. The finally
+                // below removes the work folder before the exception leaves BatchPlot.
                 failed++;
                 foreach (var item in items) {
                     if (string.Equals(item.PrintStatus, "待合并", StringComparison.OrdinalIgnoreCase))
                         item.PrintStatus = "合并失败";
                 }
-                throw;
+                mergeFailure = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex);
             } finally {
                 if (!string.IsNullOrWhiteSpace(mergeWorkDir)) {
                     try {
@@ -488,6 +503,8 @@ namespace AutoCadAgentPlugin {
                     Application.SetSystemVariable("BACKGROUNDPLOT", originalBackgroundPlot);
                 }
             } catch (Exception) { }
+
+            mergeFailure?.Throw();
 
         }
 
@@ -572,7 +589,7 @@ namespace AutoCadAgentPlugin {
             
             try {
                 // 尝试从字符串中提取尺寸信息（如 "A3 (420.00 x 297.00 毫米)"）
-                var match = System.Text.RegularExpressions.Regex.Match(mediaName, @"\((\d+\.?\d*)\s*x\s*(\d+\.?\d*)");
+                var match = System.Text.RegularExpressions.Regex.Match(mediaName, @"\((\d+\.?\d*)[\s_]*x[\s_]*(\d+\.?\d*)");
                 if (match.Success) {
                     double.TryParse(match.Groups[1].Value, out width);
                     double.TryParse(match.Groups[2].Value, out height);
@@ -685,7 +702,10 @@ namespace AutoCadAgentPlugin {
             using (var tr = db.TransactionManager.StartTransaction()) {
                 var lm = LayoutManager.Current;
                 ObjectId id = lm.GetLayoutId(lm.CurrentLayout);
-                return (Layout)tr.GetObject(id, OpenMode.ForRead);
+                var layout = (Layout)tr.GetObject(id, OpenMode.ForRead);
+                // Committed so the layout stays open in the caller's transaction.
+                tr.Commit();
+                return layout;
             }
         }
 
