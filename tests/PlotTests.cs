@@ -149,6 +149,14 @@ namespace AutoCadAgent.Tests
         }
 
         [Fact]
+        public void ModelFrameEdgeJustShortOfAFullTurnGivesNoTwist()
+        {
+            var angle = typeof(PrintItem).Assembly.GetType("AutoCadAgentPlugin.PlotViewNormalizer").GetMethod("GetFrameAngle", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { new PrintItem { SpaceType = "模型", FrameP1X = 1000, FrameP1Y = 1, FrameP3Y = 594 } });
+            Assert.Equal(0.0, angle);
+        }
+
+        [Fact]
         public void MergeJoinsThePlottedPagesInOrder()
         {
             var pages = PlotSample(HostRun.TempDir());

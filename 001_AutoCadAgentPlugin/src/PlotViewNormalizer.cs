@@ -152,7 +152,7 @@ namespace AutoCadAgentPlugin
             double angle = NormalizeAngle(-Math.Atan2(dy, dx));
             // IsNear does not wrap around, so both ends of the range are checked to catch an angle
             // just below 2π.
-            if (IsNear(angle, 0) || IsNear(angle, Math.PI * 2))
+            if (IsNear(angle, 0) || Math.Abs(angle - Math.PI * 2) <= AngleTolerance)
             {
                 return 0;
             }
