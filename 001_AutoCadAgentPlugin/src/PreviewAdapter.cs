@@ -61,6 +61,7 @@ namespace AutoCadAgentPlugin
 
                 // 使用 LegacyPlotEngine 生成 PDF
                 var previewItems = new List<PrintItem> { previewItem };
+                DateTime plotStart = DateTime.Now;
                 // Only one item is passed, and per-item status reports are discarded.
                 LegacyPlotEngine.BatchPlotLegacy(
                     previewItems,
@@ -73,7 +74,8 @@ namespace AutoCadAgentPlugin
 
                 // 找到生成的 PDF 并打开
                 var generatedPdfs = Directory.GetFiles(tempDir, "*.pdf")
-                    .OrderByDescending(f => new FileInfo(f).CreationTime)
+                    .Where(f => File.GetLastWriteTime(f) >= plotStart)
+                    .OrderByDescending(f => File.GetLastWriteTime(f))
                     .Take(1)
                     .ToList();
 
