@@ -1407,7 +1407,7 @@ namespace AutoCadAgentPlugin
                                     accept = true;
                                 } else if (isNonPrintLayer && !found) {
                                     accept = true;
-                                } else if (isNonPrintLayer && area > bestArea) {
+                                } else if (isNonPrintLayer && bestLayer != "AI打印图框" && area > bestArea) {
                                     accept = true;
                                 } else if (isPrintLayer && bestLayer == "AI打印图框" && area > bestArea) {
                                     accept = true; // 同为打印图框图层时取最大面积
@@ -1529,6 +1529,7 @@ namespace AutoCadAgentPlugin
             {
                 var item = items[pageIndex];
                 item.PrintStatus = "预览中";
+                DatabaseServices.PlotSettings plSet = null;
 
                 try
                 {
@@ -1611,7 +1612,11 @@ namespace AutoCadAgentPlugin
                         Point3d np2 = p2.TransformBy(rotMatrix);
                         Point3d np3 = p3.TransformBy(rotMatrix);
 
-                        Point3d[] validRp = new Point3d[] { np0, np1, np2, np3 };
+                        // Without a frame polyline the corner points are all at the origin, so the
+                        // window computed from the block insertion point is kept instead.
+                        Point3d[] validRp = (edgeX != 0 || edgeY != 0)
+                            ? new Point3d[] { np0, np1, np2, np3 }
+                            : new Point3d[] { new Point3d(x1, y1, 0), new Point3d(x2, y2, 0) };
                         viewCx = validRp.Min(p => p.X);
                         viewCy = validRp.Min(p => p.Y);
                         viewW = validRp.Max(p => p.X);
@@ -1685,9 +1690,15 @@ namespace AutoCadAgentPlugin
                         double safeDrawH = testDrawH / scaleY;
 
                         // 获取当前布局和纸张
-                        var layout = GetCurrentLayout(db);
-                        var plSet = new DatabaseServices.PlotSettings(layout.ModelType);
-                        plSet.CopyFrom(layout);
+                        ObjectId layoutId;
+                        using (var layoutTr = db.TransactionManager.StartTransaction())
+                        {
+                            var layout = GetCurrentLayout(db);
+                            layoutId = layout.ObjectId;
+                            plSet = new DatabaseServices.PlotSettings(layout.ModelType);
+                            plSet.CopyFrom(layout);
+                            layoutTr.Commit();
+                        }
                         var plSetVdr = DatabaseServices.PlotSettingsValidator.Current;
                         plSetVdr.RefreshLists(plSet);
 
@@ -1698,7 +1709,7 @@ namespace AutoCadAgentPlugin
                         foreach (string mediaName in mediaList) mediaListStrings.Add(mediaName);
 
                         // PC3 自定义纸张查找
-                        var pc3Sizes = GetCustomPaperSizesFromPC3(printerName, ed);
+                        var pc3Sizes = GetCustomPaperSizesFromPC3(pc3Name, ed);
 
                         // 匹配介质（按尺寸匹配）
                         string softMatchReason = "";
@@ -1713,6 +1724,7 @@ namespace AutoCadAgentPlugin
                         {
                             item.MatchRemark = "匹配错误";
                             item.PrintStatus = "失败";
+                            plSet.Dispose();
                             pageIndex++;
                             continue;
                         }
@@ -1739,10 +1751,10 @@ namespace AutoCadAgentPlugin
                         double finalDrawW = safeDrawW;
                         double finalDrawH = safeDrawH;
 
-                        // The window width is stretched or shrunk so that the window has the same
-                        // aspect ratio as the paper, while the height is kept. For example, a
+                        // The window only grows, in width or height, so that it has the same
+                        // aspect ratio as the paper and the whole frame stays inside. For example, a
                         // 297×210 sheet in landscape gives a target ratio of 210/297≈0.707. A
-                        // window of 100×100 then becomes 70.7 wide, centred on the same point. If
+                        // window of 100×100 then becomes 141.4 tall, centred on the same point. If
                         // the media name has no parseable size, sheetW and sheetH stay 0 and the
                         // window is left as computed.
                         if (sheetW > 0 && sheetH > 0)
@@ -1751,7 +1763,12 @@ namespace AutoCadAgentPlugin
                             // The 0.001 tolerance keeps windows that already match the ratio from
                             // being recalculated by rounding noise.
                             if (Math.Abs(safeDrawW / safeDrawH - targetRatio) > 0.001)
-                                finalDrawW = safeDrawH * targetRatio;
+                            {
+                                if (safeDrawW / safeDrawH > targetRatio)
+                                    finalDrawH = safeDrawW / targetRatio;
+                                else
+                                    finalDrawW = safeDrawH * targetRatio;
+                            }
                         }
                         
                         double fMinX = actualCenterX - finalDrawW / 2.0;
@@ -1799,7 +1816,7 @@ namespace AutoCadAgentPlugin
 
                         // 构建 PlotInfo
                         var pageInfo = new PlotInfo();
-                        pageInfo.Layout = layout.ObjectId;
+                        pageInfo.Layout = layoutId;
                         pageInfo.OverrideSettings = plSet;
 
                         var piv = new PlotInfoValidator();
@@ -1884,12 +1901,13 @@ namespace AutoCadAgentPlugin
                             try { ppd.OnEndSheet(); } catch { }
                             try { ppd.OnEndPlot(); } catch { }
                             try { ppd.Dispose(); } catch { }
-                            try { plSet.Dispose(); } catch { }
+                            try { plSet.Dispose(); plSet = null; } catch { }
                         }
                     } // end using engine
                 }
                 catch (Exception)
                 {
+                    try { plSet?.Dispose(); } catch { }
                     item.PrintStatus = "失败";
                     pageIndex++;
                 }
@@ -2040,7 +2058,10 @@ namespace AutoCadAgentPlugin
             {
                 LayoutManager lm = LayoutManager.Current;
                 ObjectId layoutId = lm.GetLayoutId(lm.CurrentLayout);
-                return (Layout)tr.GetObject(layoutId, OpenMode.ForRead);
+                Layout layout = (Layout)tr.GetObject(layoutId, OpenMode.ForRead);
+                // The object stays usable only inside a transaction opened by the caller.
+                tr.Commit();
+                return layout;
             }
         }
 
@@ -2183,7 +2204,7 @@ namespace AutoCadAgentPlugin
                 // The regex takes the first two numbers after "(", separated by "x" or "_". For
                 // "ISO_expand_A4_(297.00_x_210.00_mm)" it reads 297 and 210. Names without a
                 // parenthesised size return false with both sizes at 0.
-                var m = System.Text.RegularExpressions.Regex.Match(mediaName, @"\((\d+\.?\d*)\s*[x_]\s*(\d+\.?\d*)");
+                var m = System.Text.RegularExpressions.Regex.Match(mediaName, @"\((\d+\.?\d*)[\s_]*[x_][\s_]*(\d+\.?\d*)");
                 if (!m.Success) return false;
                 double.TryParse(m.Groups[1].Value, out paperW);
                 double.TryParse(m.Groups[2].Value, out paperH);
