@@ -232,11 +232,13 @@ namespace AutoCadAgentPlugin
                 var p2 = ppr2.Value;
 
                 // 2. 执行窗口选择
-                // AutoCAD 的 SelectWindow 只在当前 UCS 下判断区域，但传入 WCS 坐标时会被自动当作当前 UCS 坐标理解
-                // 因此必须先将 WCS 框选坐标转换到当前 UCS（通常是图框本地坐标系）
+                // AutoCAD 的 SelectWindow 只在当前 UCS 下判断区域，GetPoint/GetCorner 返回的正是当前 UCS 坐标
+                // 因此直接用 UCS 坐标框选，另将其转换到 WCS 供下面的图框局部坐标映射使用
                 var ucsMatrix = ed.CurrentUserCoordinateSystem;
-                var p1Ucs = p1.TransformBy(ucsMatrix);
-                var p2Ucs = p2.TransformBy(ucsMatrix);
+                var p1Ucs = p1;
+                var p2Ucs = p2;
+                p1 = p1.TransformBy(ucsMatrix);
+                p2 = p2.TransformBy(ucsMatrix);
 
                 // 执行框选选择（不设置过滤，让 SelectWindow 自动使用当前 UCS 判断区域）
                 ed.SelectWindow(p1Ucs, p2Ucs);
@@ -276,25 +278,26 @@ namespace AutoCadAgentPlugin
                     // 将框选四角坐标转换到图框块 1:1 的局部坐标系下
                     var blockPos = br.Position;
                     // The offsets are rotated by minus the block rotation and divided by the
-                    // scale, which undoes the insertion: insertion (1000,500), rotation 0, scale
+                    // scale and the reference's own scale, which undoes the insertion: insertion (1000,500), rotation 0, scale
                     // 100 and corners (1100,520)-(1300,540) give (1,0.2)-(3,0.4).
                     double blockRot = br.Rotation;
                     double cosR = Math.Cos(blockRot);
                     double sinR = Math.Sin(blockRot);
 
                     // 转换框选四角顶点
-                    double dx1 = selMinX - blockPos.X;
-                    double dy1 = selMinY - blockPos.Y;
-                    double dx2 = selMaxX - blockPos.X;
-                    double dy2 = selMaxY - blockPos.Y;
+                    double dx1 = p1.X - blockPos.X;
+                    double dy1 = p1.Y - blockPos.Y;
+                    double dx2 = p2.X - blockPos.X;
+                    double dy2 = p2.Y - blockPos.Y;
 
                     // At a rotation of 90 degrees cos is 0 and sin is 1, so an offset of (100,20)
                     // at scale 100 maps to (0.2,-1).
-                    double sel1_1maps_x = (dx1 * cosR + dy1 * sinR) / _currentScale;
-                    double sel1_1maps_y = (-dx1 * sinR + dy1 * cosR) / _currentScale;
+                    double localScale = _currentScale * br.ScaleFactors.X;
+                    double sel1_1maps_x = (dx1 * cosR + dy1 * sinR) / localScale;
+                    double sel1_1maps_y = (-dx1 * sinR + dy1 * cosR) / localScale;
 
-                    double sel2_1maps_x = (dx2 * cosR + dy2 * sinR) / _currentScale;
-                    double sel2_1maps_y = (-dx2 * sinR + dy2 * cosR) / _currentScale;
+                    double sel2_1maps_x = (dx2 * cosR + dy2 * sinR) / localScale;
+                    double sel2_1maps_y = (-dx2 * sinR + dy2 * cosR) / localScale;
 
                     // Min and max are taken again because rotation can swap which corner is
                     // smaller; the 90 degree case flips the sign of y.
