@@ -107,7 +107,7 @@ namespace AutoCadAgentPlugin
         }
 
         /// <summary>
-        /// Expects "x1,y1,x2,y2" in the current culture; a missing part or a bad number returns
+        /// Expects "x1,y1,x2,y2" in the invariant culture; a missing part or a bad number returns
         /// null instead of throwing, and any parts after the fourth are ignored.
         /// </summary>
         private static double[] ParseCoords(string s)
@@ -115,7 +115,8 @@ namespace AutoCadAgentPlugin
             try
             {
                 string[] parts = s.Split(',');
-                return new double[] { double.Parse(parts[0]), double.Parse(parts[1]), double.Parse(parts[2]), double.Parse(parts[3]) };
+                var ic = System.Globalization.CultureInfo.InvariantCulture;
+                return new double[] { double.Parse(parts[0], ic), double.Parse(parts[1], ic), double.Parse(parts[2], ic), double.Parse(parts[3], ic) };
             }
             catch { return null; }
         }
@@ -126,7 +127,7 @@ namespace AutoCadAgentPlugin
         /// </summary>
         private static string FormatCoords(double[] c)
         {
-            return string.Format("{0},{1},{2},{3}", c[0], c[1], c[2], c[3]);
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0},{1},{2},{3}", c[0], c[1], c[2], c[3]);
         }
 
         /// <summary>
@@ -138,11 +139,12 @@ namespace AutoCadAgentPlugin
             // rather than null.
             SheetInfoRecord rec = new SheetInfoRecord();
             bool ownTr = false;
+            AD.Transaction tr = null;
             try
             {
                 // A caller's transaction is neither committed nor disposed here; only a
                 // transaction started here is committed.
-                var tr = callerTr ?? blockRefId.Database.TransactionManager.StartTransaction();
+                tr = callerTr ?? blockRefId.Database.TransactionManager.StartTransaction();
                 if (callerTr == null) ownTr = true;
                 // This may add the registered name even on a read, and the commit below keeps that
                 // addition when the transaction is owned here.
@@ -184,6 +186,7 @@ namespace AutoCadAgentPlugin
                 if (ownTr) tr.Commit();
             }
             catch { }
+            finally { if (ownTr) tr.Dispose(); }
             return rec;
         }
 
@@ -241,9 +244,10 @@ namespace AutoCadAgentPlugin
             // A null region returns an empty string without opening anything.
             if (region == null) return "";
             bool ownTr = false;
+            AD.Transaction tr = null;
             try
             {
-                var tr = callerTr ?? blockRefId.Database.TransactionManager.StartTransaction();
+                tr = callerTr ?? blockRefId.Database.TransactionManager.StartTransaction();
                 if (callerTr == null) ownTr = true;
 
                 AD.BlockReference blkRef = tr.GetObject(blockRefId, AD.OpenMode.ForRead) as AD.BlockReference;
@@ -287,10 +291,12 @@ namespace AutoCadAgentPlugin
                 ed.WriteMessage(string.Format("\n[提取DEBUG] WCS窗口=({0:F1},{1:F1})-({2:F1},{3:F1}) 块插入点=({4:F1},{5:F1})",
                     minX, minY, maxX, maxY, blkRef.Position.X, blkRef.Position.Y));
 
-                // A window selection takes only objects that lie entirely inside the rectangle.
+                // A window selection takes only objects that lie entirely inside the rectangle,
+                // given in the current UCS.
+                Matrix3d worldToUcs = ed.CurrentUserCoordinateSystem.Inverse();
                 var filter = ed.SelectWindow(
-                    new Point3d(minX, minY, 0),
-                    new Point3d(maxX, maxY, 0));
+                    new Point3d(minX, minY, 0).TransformBy(worldToUcs),
+                    new Point3d(maxX, maxY, 0).TransformBy(worldToUcs));
                 // Value is null when nothing was selected, so the count prints 0.
                 ed.WriteMessage(string.Format(" 选中{0}个对象", filter.Value?.Count ?? 0));
 
@@ -327,6 +333,7 @@ namespace AutoCadAgentPlugin
                 return texts.Count > 0 ? string.Join(" ", texts) : "";
             }
             catch { return ""; }
+            finally { if (ownTr) tr.Dispose(); }
         }
 
         /// <summary>
