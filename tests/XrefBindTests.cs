@@ -167,6 +167,12 @@ namespace AutoCadAgent.Tests
             Assert.False(result.Success);
             Assert.Equal(XrefBindIssueKind.SelfReference, Assert.Single(result.Issues).Kind);
             Assert.Equal(before, File.ReadAllText(b));
+
+            // The open drawing saved as its reference is refused the same way.
+            result = XrefBindService.BindOpenDocument(Host.Start(TextWriter.Null, host), b, true);
+
+            Assert.Equal(XrefBindIssueKind.SelfReference, Assert.Single(result.Issues).Kind);
+            Assert.Equal(before, File.ReadAllText(b));
         }
 
         [Fact]

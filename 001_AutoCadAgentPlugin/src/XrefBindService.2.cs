@@ -74,6 +74,19 @@ public static class XrefBindService
                 result.Issues.Add(outputIssue);
                 return result;
             }
+
+            string referenceDir = Path.GetDirectoryName(sourcePath);
+            if (CollectXrefs(db).Any(x => SamePath(x.Path, outputPath)
+                || SamePath(ResolveCandidatePath(referenceDir, x.Path), outputPath)))
+            {
+                result.Issues.Add(new XrefBindIssue
+                {
+                    Kind = XrefBindIssueKind.SelfReference,
+                    Path = outputPath,
+                    Message = "输出文件名与外部参照文件相同，可能形成自引用，已停止。"
+                });
+                return result;
+            }
         }
 
         // In save-as mode the binding still happens in the open document's database; only the save
