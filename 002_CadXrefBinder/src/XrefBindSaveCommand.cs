@@ -2771,7 +2771,8 @@ namespace CadXrefBinder
                 BlockReference reference = (BlockReference)transaction.GetObject(referenceId, OpenMode.ForWrite);
                 BlockTableRecord hostBlock = (BlockTableRecord)transaction.GetObject(reference.OwnerId, OpenMode.ForWrite);
 
-                Matrix3d transform = reference.BlockTransform;
+                BlockTableRecord localBlock = (BlockTableRecord)transaction.GetObject(localBlockId, OpenMode.ForRead);
+                Matrix3d transform = reference.BlockTransform * Matrix3d.Displacement(localBlock.Origin.GetAsVector());
                 BlockReference clone = new BlockReference(Point3d.Origin, localBlockId);
                 clone.SetDatabaseDefaults(database);
                 CopyReferenceProperties(reference, clone);
