@@ -615,7 +615,7 @@ namespace AutoCadAgentPlugin
 					string blockName = blkRef.Name;
 					if (blockName.StartsWith("*"))
 					{
-						var btr = (BlockTableRecord)tr.GetObject(blkRef.BlockTableRecord, OpenMode.ForRead);
+						var btr = (BlockTableRecord)tr.GetObject(blkRef.DynamicBlockTableRecord, OpenMode.ForRead);
 						blockName = btr.Name;
 					}
 

@@ -365,7 +365,7 @@ namespace AutoCadAgentPlugin
             string blockName = bref.Name;
             // Anonymous names that start with '*' are replaced by the definition name so the
             // reported name and the marker checks use a real block name.
-            if (blockName.StartsWith("*")) blockName = btr.Name;
+            if (blockName.StartsWith("*")) blockName = ((BlockTableRecord)tr.GetObject(bref.DynamicBlockTableRecord, OpenMode.ForRead)).Name;
             // The add-in's own frame and info marker blocks are never treated as frames. These
             // prefix tests use the default case-sensitive comparison.
             if (blockName.StartsWith("AI图框-") || blockName.StartsWith("AI-图框信息-")) return;
@@ -656,7 +656,7 @@ namespace AutoCadAgentPlugin
 
                         BlockTableRecord nestedBtr = (BlockTableRecord)tr.GetObject(nested.BlockTableRecord, OpenMode.ForRead);
                         string nestedName = nested.Name;
-                        if (nestedName.StartsWith("*")) nestedName = nestedBtr.Name;
+                        if (nestedName.StartsWith("*")) nestedName = ((BlockTableRecord)tr.GetObject(nested.DynamicBlockTableRecord, OpenMode.ForRead)).Name;
                         if (nestedName.StartsWith("AI图框-") || nestedName.StartsWith("AI-图框信息-")) continue;
 
                         // A nested xref gets its own layer prefix, and an ordinary nested block

@@ -1115,7 +1115,7 @@ namespace AutoCadAgentPlugin
                         // be matched.
                         if (blockName.StartsWith("*"))
                         {
-                            var btr = (BlockTableRecord)tr.GetObject(br.BlockTableRecord, DatabaseServices.OpenMode.ForRead);
+                            var btr = (BlockTableRecord)tr.GetObject(br.DynamicBlockTableRecord, DatabaseServices.OpenMode.ForRead);
                             blockName = btr.Name;
                         }
 
