@@ -211,11 +211,11 @@ namespace AutoCadAgentPlugin
                 Point3d worldP1 = p1.Value;
                 Point3d worldP2 = p2.Value;
                 Matrix3d ucsToWcs = ed.CurrentUserCoordinateSystem;
-                // The picked points are UCS values; this maps them to WCS before the window
-                // selection and the block-local conversion below.
+                // The picked points are UCS values, as the window selection takes them; this maps
+                // them to WCS for the block-local conversion below.
                 Point3d screenP1 = worldP1.TransformBy(ucsToWcs);
                 Point3d screenP2 = worldP2.TransformBy(ucsToWcs);
-                ed.SelectWindow(screenP1, screenP2);
+                ed.SelectWindow(worldP1, worldP2);
 
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
