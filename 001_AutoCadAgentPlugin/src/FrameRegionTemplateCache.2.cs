@@ -46,7 +46,7 @@ namespace AutoCadAgentPlugin
 
         /// <summary>
         /// "Unsafe" means the caller must hold _sync; a missing or corrupt file reads as empty, and
-        /// the next save then overwrites it.
+        /// the next save then overwrites it; a file that cannot be read throws.
         /// </summary>
         private static FrameRegionTemplateCacheFile LoadCacheUnsafe()
         {
@@ -60,6 +60,14 @@ namespace AutoCadAgentPlugin
                 var json = File.ReadAllText(_cacheFile);
                 var cache = JsonConvert.DeserializeObject<FrameRegionTemplateCacheFile>(json);
                 return cache ?? new FrameRegionTemplateCacheFile();
+            }
+            catch (IOException)
+            {
+                throw;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                throw;
             }
             catch
             {
@@ -181,7 +189,10 @@ namespace AutoCadAgentPlugin
 
             lock (_sync)
             {
-                var cache = LoadCacheUnsafe();
+                FrameRegionTemplateCacheFile cache;
+                try { cache = LoadCacheUnsafe(); }
+                catch (IOException) { return null; }
+                catch (UnauthorizedAccessException) { return null; }
                 var entry = cache.Templates.FirstOrDefault(x =>
                     string.Equals(NormalizeSheetName(x.SheetName), normalized, StringComparison.OrdinalIgnoreCase));
 
