@@ -65,6 +65,7 @@ namespace AutoCadAgentPlugin
 
                 // The plot engine picks its own file name inside tempDir, so tempPdfPath is not
                 // handed to it and the output is found afterwards by scanning the folder.
+                DateTime plotStart = DateTime.Now;
                 LegacyPlotEngine.BatchPlotLegacy(
                     new List<PrintItem> { item },
                     "DWG To PDF.pc3",
@@ -76,7 +77,8 @@ namespace AutoCadAgentPlugin
 
                 // 找到生成的 PDF
                 var pdfFiles = Directory.GetFiles(tempDir, "*.pdf")
-                    .OrderByDescending(f => new FileInfo(f).CreationTime)
+                    .Where(f => File.GetLastWriteTime(f) >= plotStart)
+                    .OrderByDescending(f => File.GetLastWriteTime(f))
                     .Take(1)
                     .ToList();
 
