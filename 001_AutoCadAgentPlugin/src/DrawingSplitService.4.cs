@@ -514,7 +514,7 @@ namespace AutoCadAgentPlugin
 
             Log("开始按源图参照管理器复制参照: " + outputPath);
 
-            var existingDestNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var existingDestNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             var activeXrefs = context.SourceXrefs
                 .Where(x => !string.IsNullOrWhiteSpace(x.Path))
                 .Where(x => !x.IsUnloaded)

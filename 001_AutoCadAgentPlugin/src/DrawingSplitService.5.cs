@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 namespace AutoCadAgentPlugin
@@ -734,19 +733,31 @@ namespace AutoCadAgentPlugin
         }
         /// <summary>
         /// Copies one reference file into xrefFolder and returns where it lands. The relative
-        /// destination comes from GetXrefRelativeCopyPath. The copied set holds full source paths:
-        /// when a source is already in it, the destination is returned without copying again.
-        /// Otherwise folders are created and an existing read-only file is cleared, then
+        /// destination comes from GetXrefRelativeCopyPath. The copied map takes full source paths
+        /// to their destinations: when a source is already in it, its destination is returned
+        /// without copying again, and a destination another source holds gets a _2, _3, …
+        /// suffix. Otherwise folders are created and an existing read-only file is cleared, then
         /// overwritten. Copy errors are not caught here and reach the caller.
         /// </summary>
-        private static string CopySingleXrefFile(string sourcePath, string xrefFolder, string xrefPath, HashSet<string> copied)
+        private static string CopySingleXrefFile(string sourcePath, string xrefFolder, string xrefPath, Dictionary<string, string> copied)
         {
             string sourceFull = Path.GetFullPath(sourcePath);
-            string destPath = GetUniqueXrefDestPath(Path.Combine(xrefFolder, GetXrefRelativeCopyPath(sourcePath, xrefPath)), sourceFull, copied);
-            if (!copied.Add(sourceFull))
+            string destPath;
+            if (copied.TryGetValue(sourceFull, out destPath))
             {
                 return destPath;
             }
+
+            destPath = Path.Combine(xrefFolder, GetXrefRelativeCopyPath(sourcePath, xrefPath));
+            string dir = Path.GetDirectoryName(destPath) ?? "";
+            string name = Path.GetFileNameWithoutExtension(destPath);
+            string ext = Path.GetExtension(destPath);
+            for (int i = 2; copied.Values.Any(taken => string.Equals(Path.GetFullPath(taken), Path.GetFullPath(destPath), StringComparison.OrdinalIgnoreCase)); i++)
+            {
+                destPath = Path.Combine(dir, name + "_" + i + ext);
+            }
+
+            copied[sourceFull] = destPath;
 
             Directory.CreateDirectory(Path.GetDirectoryName(destPath) ?? xrefFolder);
             // File.Copy with overwrite fails on a read-only destination, so the attribute is
@@ -754,25 +765,6 @@ namespace AutoCadAgentPlugin
             TryClearReadOnlyAttribute(destPath);
             File.Copy(sourcePath, destPath, true);
             return destPath;
-        }
-
-        private static readonly ConditionalWeakTable<HashSet<string>, Dictionary<string, string>> CopiedXrefDestinations = new ConditionalWeakTable<HashSet<string>, Dictionary<string, string>>();
-
-        private static string GetUniqueXrefDestPath(string destPath, string sourceFull, HashSet<string> copied)
-        {
-            Dictionary<string, string> owners = CopiedXrefDestinations.GetValue(copied, _ => new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase));
-            string dir = Path.GetDirectoryName(destPath) ?? "";
-            string name = Path.GetFileNameWithoutExtension(destPath);
-            string ext = Path.GetExtension(destPath);
-            string candidate = destPath;
-            string owner;
-            for (int i = 2; owners.TryGetValue(Path.GetFullPath(candidate), out owner) && !string.Equals(owner, sourceFull, StringComparison.OrdinalIgnoreCase); i++)
-            {
-                candidate = Path.Combine(dir, name + "_" + i + ext);
-            }
-
-            owners[Path.GetFullPath(candidate)] = sourceFull;
-            return candidate;
         }
 
         /// <summary>
