@@ -198,15 +198,7 @@ namespace AutoCadAgentPlugin
             _pendingIndex = 0;
             _isOpening = true;
             TxtStatus.Text = "已提交多文件打开任务";
-            try
-            {
-                SendCommandToAutoCad("AIBT_RUN_MULTI_FILE_OPEN ");
-            }
-            catch (Exception ex)
-            {
-                FinishMultiFileOpen();
-                TxtStatus.Text = "提交多文件打开任务失败: " + ex.Message;
-            }
+            SendCommandOrFinish("AIBT_RUN_MULTI_FILE_OPEN ");
         }
 
         /// <summary>
@@ -1117,20 +1109,27 @@ namespace AutoCadAgentPlugin
             doc.SendStringToExecute(command, true, false, false);
         }
 
+        /// <summary>
+        /// A send that fails, e.g. with no active drawing, finishes the batch so the button works
+        /// again.
+        /// </summary>
+        private void SendCommandOrFinish(string command)
+        {
+            try
+            {
+                SendCommandToAutoCad(command);
+            }
+            catch (Exception ex)
+            {
+                FinishMultiFileOpen();
+                TxtStatus.Text = "提交多文件打开任务失败: " + ex.Message;
+            }
+        }
+
         private void BeginSendCommandToAutoCad(string command)
         {
-            Dispatcher.BeginInvoke((Action)(() =>
-            {
-                try
-                {
-                    SendCommandToAutoCad(command);
-                }
-                catch (Exception ex)
-                {
-                    FinishMultiFileOpen();
-                    TxtStatus.Text = "提交多文件打开任务失败: " + ex.Message;
-                }
-            }), DispatcherPriority.Background);
+            Dispatcher.BeginInvoke((Action)(() => SendCommandOrFinish(command)),
+                DispatcherPriority.Background);
         }
 
         /// <summary>

@@ -344,15 +344,7 @@ namespace AutoCadAgentPlugin
             TxtStatus.Text = "已提交参照绑定任务";
             // The trailing space ends the command string, as Enter would on the AutoCAD command
             // line.
-            try
-            {
-                SendCommandToAutoCad("AIBT_RUN_MULTI_XREF_BIND ");
-            }
-            catch (Exception ex)
-            {
-                FinishBind();
-                TxtStatus.Text = ex.Message;
-            }
+            SendCommandOrFinish("AIBT_RUN_MULTI_XREF_BIND ");
         }
 
         /// <summary>
@@ -758,16 +750,25 @@ namespace AutoCadAgentPlugin
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                try
-                {
-                    SendCommandToAutoCad(command);
-                }
-                catch (Exception ex)
-                {
-                    FinishBind();
-                    TxtStatus.Text = ex.Message;
-                }
+                SendCommandOrFinish(command);
             }), DispatcherPriority.Background);
+        }
+
+        /// <summary>
+        /// A send that fails, e.g. with no active document, finishes the batch so the bind button
+        /// works again.
+        /// </summary>
+        private void SendCommandOrFinish(string command)
+        {
+            try
+            {
+                SendCommandToAutoCad(command);
+            }
+            catch (Exception ex)
+            {
+                FinishBind();
+                TxtStatus.Text = ex.Message;
+            }
         }
 
         /// <summary>
