@@ -457,16 +457,12 @@ namespace AutoCadAgentPlugin
                 // A region never marked for this type stops here.
                 if (rel == null) return "";
 
-                Point3d basePt;
                 double scale;
-                double rotation;
                 Matrix3d blockTransform;
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
                     BlockReference bref = (BlockReference)tr.GetObject(blockRefId, OpenMode.ForRead);
-                    basePt = bref.Position;
                     scale = SheetInfoHelper.GetScaleFromFrameBlock((BlockTableRecord)tr.GetObject(bref.BlockTableRecord, OpenMode.ForRead), tr);
-                    rotation = bref.Rotation;
                     blockTransform = bref.BlockTransform;
                     tr.Commit();
                 }
@@ -474,8 +470,6 @@ namespace AutoCadAgentPlugin
                 // Each corner is mapped through the reference's block transform, which applies its
                 // scale, rotation and insertion point. Only two opposite corners are mapped, so for
                 // a rotated frame the window is the axis-aligned box through those two points.
-                double cosR = Math.Cos(rotation);
-                double sinR = Math.Sin(rotation);
 
                 // rel holds minX, minY, maxX, maxY at 1:1; scaling all four by the frame scale
                 // restores definition units.
@@ -484,17 +478,13 @@ namespace AutoCadAgentPlugin
 
                 Point3d p1 = new Point3d(relL, orL, 0).TransformBy(blockTransform);
                 Point3d p2 = new Point3d(relR, orR, 0).TransformBy(blockTransform);
-                double p1x = p1.X;
-                double p1y = p1.Y;
-                double p2x = p2.X;
-                double p2y = p2.Y;
 
                 // SelectWindow works on what is visible in the current view and keeps only objects
                 // lying entirely inside the window.
                 Matrix3d worldToUcs = ed.CurrentUserCoordinateSystem.Inverse();
                 var selectionResult = ed.SelectWindow(
-                    new Point3d(p1x, p1y, 0).TransformBy(worldToUcs),
-                    new Point3d(p2x, p2y, 0).TransformBy(worldToUcs));
+                    new Point3d(p1.X, p1.Y, 0).TransformBy(worldToUcs),
+                    new Point3d(p2.X, p2.Y, 0).TransformBy(worldToUcs));
 
                 if (selectionResult.Status != PromptStatus.OK || selectionResult.Value == null) return "";
 

@@ -268,13 +268,6 @@ namespace AutoCadAgentPlugin
                         markerId = ObjectId.Null;
                     }
 
-                    // 规范化框选区域在 WCS 下的范围
-                    double selMinX = Math.Min(p1.X, p2.X);
-                    // Normalized so the two corners may be picked in any order.
-                    double selMinY = Math.Min(p1.Y, p2.Y);
-                    double selMaxX = Math.Max(p1.X, p2.X);
-                    double selMaxY = Math.Max(p1.Y, p2.Y);
-
                     // 将框选四角坐标转换到图框块 1:1 的局部坐标系下
                     var blockPos = br.Position;
                     // The offsets are rotated by minus the block rotation and divided by the
