@@ -161,6 +161,12 @@ namespace AutoCadAgent.Tests
                 db.SaveAs(source, DwgVersion.Current);
             }
             var doc = Host.Start(new StringWriter(), source);
+            // An edit not yet saved goes into the output too.
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockPaperSpaceId(doc.Database), OpenMode.ForWrite)).AppendEntity(new Circle(new Point3d(100, 100, 0), Vector3d.ZAxis, 10));
+                tr.Commit();
+            }
             var output = Path.Combine(dir, "out", "A-01.dwg");
             Directory.CreateDirectory(Path.GetDirectoryName(output));
 
@@ -169,7 +175,7 @@ namespace AutoCadAgent.Tests
             Call("TrimLayoutOutput", output, Frame(1, "Layout1", frame, Point3d.Origin, new Point3d(420, 0, 0), new Point3d(0, 297, 0)));
 
             var paper = Space(output, BlockTableRecord.PaperSpace);
-            Assert.Equal(new[] { "BlockReference", "Viewport" }, paper.Select(e => e.GetType().Name).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal(new[] { "BlockReference", "Circle", "Viewport" }, paper.Select(e => e.GetType().Name).OrderBy(n => n, StringComparer.Ordinal));
             Assert.Single(Space(output, BlockTableRecord.ModelSpace));
             Assert.Equal(3, Space(source, BlockTableRecord.PaperSpace).Length);
         }

@@ -230,7 +230,7 @@ namespace AutoCadAgentPlugin
             DeleteExistingFile(outputPath);
 
             string sourcePath = doc?.Database?.Filename;
-            if (!string.IsNullOrWhiteSpace(sourcePath) && System.IO.File.Exists(sourcePath))
+            if (!string.IsNullOrWhiteSpace(sourcePath) && System.IO.File.Exists(sourcePath) && IsSavedFileCurrent(doc))
             {
                 try
                 {
@@ -251,6 +251,24 @@ namespace AutoCadAgentPlugin
             }
 
             Log("布局拆分使用数据库副本输出: " + outputPath);
+        }
+
+        /// <summary>
+        /// The saved file holds what the document shows only when the drawing has a name of its own
+        /// (a new drawing's file name is its template's) and no object has changed since it was
+        /// saved. DBMOD is read from the active document, which is the source here.
+        /// </summary>
+        private static bool IsSavedFileCurrent(Autodesk.AutoCAD.ApplicationServices.Document doc)
+        {
+            try
+            {
+                return doc.IsNamedDrawing
+                    && (System.Convert.ToInt32(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("DBMOD")) & 1) == 0;
+            }
+            catch
+            {
+                return false;
+            }
         }
 
         private static void RunWblockCommand(
@@ -417,7 +435,7 @@ namespace AutoCadAgentPlugin
             try
             {
                 string sourcePath = doc?.Database?.Filename;
-                if (!string.IsNullOrWhiteSpace(sourcePath) && System.IO.File.Exists(sourcePath))
+                if (!string.IsNullOrWhiteSpace(sourcePath) && System.IO.File.Exists(sourcePath) && IsSavedFileCurrent(doc))
                 {
                     System.IO.File.Copy(sourcePath, tempPath, true);
                     ApplyFontSubstitutionToDwg(tempPath, "临时拆分源图");

@@ -37,6 +37,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
                 case "CTAB": return db == null ? "Model" : (db.HeaderId("CurrentLayout").Target as Layout)?.LayoutName ?? "Model";
                 case "CLAYER": return (db?.Clayer.Target as LayerTableRecord)?.Name ?? "0";
                 case "INSUNITS": return (short)(db?.Insunits ?? UnitsValue.Millimeters);
+                case "DBMOD": return (short)(db?.Modified == true ? 1 : 0);
             }
             if (db != null && db.Header.TryGetValue("VAR:" + name, out var v)) return v;
             if (SessionVariables.TryGetValue(name, out var s)) return s;
@@ -175,6 +176,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public string Name { get; internal set; }
         public Editor Editor { get; }
         public bool IsReadOnly { get; internal set; }
+        /// <summary>A new drawing here has no file name until it is saved.</summary>
+        public bool IsNamedDrawing => !string.IsNullOrEmpty(Database.Filename);
         public bool IsActive => Core.Application.DocumentManager.MdiActiveDocument == this;
         public bool IsDisposed { get; private set; }
         public Hashtable UserData { get; } = new Hashtable();

@@ -229,6 +229,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public TransactionManager TransactionManager => _tm ??= new TransactionManager(this);
         public string Filename { get; set; } = "";
+        /// <summary>DBMOD's bit 1: a committed transaction wrote to the drawing since it was read or saved.</summary>
+        internal bool Modified;
         public string OriginalFileName => Filename;
 
         public ObjectId BlockTableId => HeaderId("BlockTable");
@@ -376,6 +378,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             for (int k = _stack.Count - 1; k > i; k--) End(_stack[k]);
             _stack.RemoveAt(i);
             if (!t.Committed && t.Snapshot != null) DwgFile.RestoreObjects(_db, t.Snapshot);
+            if (t.Committed && t.Snapshot != null) _db.Modified = true;
         }
 
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);

@@ -194,13 +194,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class Database
     {
-        public void SaveAs(string fileName, DwgVersion version) { DwgFile.Save(this, fileName); Filename = Path.GetFullPath(fileName); }
+        public void SaveAs(string fileName, DwgVersion version) { DwgFile.Save(this, fileName); Filename = Path.GetFullPath(fileName); Modified = false; }
         public void SaveAs(string fileName, bool bBakAndRename, DwgVersion version, object security) => SaveAs(fileName, version);
         public void Save() => SaveAs(Filename, DwgVersion.Current);
         public void ReadDwgFile(string fileName, FileShare share, bool allowCPConversion, string password)
         {
             DwgFile.Read(this, fileName);
             Filename = Path.GetFullPath(fileName);
+            Modified = false;
         }
         public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password) => ReadDwgFile(fileName, FileShare.Read, allowCPConversion, password);
         public void CloseInput(bool closeFile) { }
