@@ -504,13 +504,16 @@ namespace AutoCadAgentPlugin
         }
 
         /// <summary>
-        /// Watches the command line on a background thread and, only while batch mode is active,
-        /// answers font and shape-file prompts by typing a configured font file name.
+        /// Watches the command line from a background thread and, only while batch mode is active,
+        /// answers font and shape-file prompts by typing a configured font file name. The host is
+        /// read and typed into only on the thread that created the responder, through its
+        /// dispatcher, which runs the posted check while a prompt waits for input.
         /// </summary>
         private sealed class AutoCadCommandLineFontResponder : IDisposable
         {
             private volatile bool _disposed;
             private readonly Thread _thread;
+            private readonly System.Windows.Threading.Dispatcher _dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
             private readonly string _regularFont;
             private readonly string _bigFont;
             private int _lastSendTick;
@@ -550,7 +553,7 @@ namespace AutoCadAgentPlugin
                     {
                         if (IsBatchSplitAutomationActive())
                         {
-                            TryAnswerFontPrompt();
+                            _dispatcher.BeginInvoke(new Action(() => { if (!_disposed) TryAnswerFontPrompt(); }));
                         }
                     }
                     catch { }
