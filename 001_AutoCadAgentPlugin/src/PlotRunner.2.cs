@@ -594,12 +594,15 @@ namespace AutoCadAgentPlugin
         /// </summary>
         private static Layout GetCurrentLayout(Database db)
         {
-            // The layout is opened in the caller's open transaction, so callers must keep one
-            // open while using it and use it only as a read-only source.
+            // The transaction is committed so the layout stays open in the caller's transaction,
+            // where it is used only as a read-only source.
+            using (var ta = db.TransactionManager.StartTransaction())
             {
                 var layoutManager = LayoutManager.Current;
                 ObjectId layoutId = layoutManager.GetLayoutId(layoutManager.CurrentLayout);
-                return db.TransactionManager.GetObject(layoutId, OpenMode.ForRead, false) as Layout;
+                var layout = ta.GetObject(layoutId, OpenMode.ForRead) as Layout;
+                ta.Commit();
+                return layout;
             }
         }
 
